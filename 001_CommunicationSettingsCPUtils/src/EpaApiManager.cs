@@ -377,8 +377,7 @@ namespace CommunicationSettings.CPUtils
             else
             {
                 var logDevVal = GetLogDeviceNdiValue(logdevice, "DefLogDevice", out error);
-                // The arguments are passed in the opposite order from the 64-bit branch.
-                CreateLogDeviceFromDef64(newLogdeviceName, logDevVal, out error);
+                CreateLogDeviceFromDef64(logDevVal, newLogdeviceName, out error);
                 SetLogDeviceNdiValue(newLogdeviceName, "enable_delete", "YES", out error);
                 SetLogDeviceNdiValue(newLogdeviceName, "Hidden", isHidden ? "YES" : "NO", out error);
             }
@@ -490,14 +489,14 @@ namespace CommunicationSettings.CPUtils
             List<string> list = new List<string>();
             int idx = 0;
             int err = 0;
-            // Unlike GetLogNames, this adds the buffer even on the final failing call, so the list
-            // can end with an empty or stale entry.
+            // Enumeration stops at the first nonzero return, whose buffer is not added.
             while (err == 0)
             {
                 StringBuilder sbName = new StringBuilder(MAXPATHSIZE);
                 uint maxsize = MAXPATHSIZE;
                 err = LogDeviceGetEnum(null, idx++, sbName, ref maxsize);
-                list.Add(sbName.ToString());
+                if (err == 0)
+                    list.Add(sbName.ToString());
             }
 
             return list;
@@ -584,9 +583,10 @@ namespace CommunicationSettings.CPUtils
             bool isSupported = false;
 
             LogStart("PGSP_EnumAdapters (index)", index.ToString());
-            // Arguments passed through DynamicInvoke are copies, so the local isSupported stays
-            // false and IsSupported is always false.
-            int error = (int)_map["PGSP_EnumAdapters"].DynamicInvoke(index, adapterName, sizeAdapterName, adapterId, sizeadapterId, isSupported);
+            // The by-ref isSupported written by the native call is read back from arg[5].
+            object[] arg = { index, adapterName, sizeAdapterName, adapterId, sizeadapterId, isSupported };
+            int error = (int)_map["PGSP_EnumAdapters"].DynamicInvoke(arg);
+            isSupported = (bool)arg[5];
           
             LogResult("PGSP_EnumAdapters", error);
             if (error == 0)

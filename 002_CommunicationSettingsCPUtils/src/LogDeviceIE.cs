@@ -208,9 +208,9 @@ namespace CommunicationSettings.CPUtils
 
         public void DeletePGIPAddress(int pgIndex, out int error)
         {
-            // The row removed is always index 0. The pgIndex argument is not used in this call.
+            // The row removed is the one pgIndex names.
             error = S7EpaApiWrapper.Instance.DeletePGIPAddress(Name,
-                Convert.ToInt32(0));
+                Convert.ToInt32(pgIndex));
         }
 
         //Modem Settings

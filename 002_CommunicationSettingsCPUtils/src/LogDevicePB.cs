@@ -366,15 +366,18 @@ namespace CommunicationSettings.CPUtils
 				result = BusProfile.DP;
 				break;
 			case "std":
+			case "standard":
 			case "1":
 				result = BusProfile.Standard;
 				break;
 			case "2":
 			case "uni":
+			case "universal":
 				result = BusProfile.Universal;
 				break;
 			case "3":
 			case "user":
+			case "userdefined":
 				result = BusProfile.UserDefined;
 				break;
 			default:

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Timers;
 using CYVITIX.CommonInterfaces;
 using CYVITIX.CommonInterfaces.Tunnel;
-using CYVITIX.CommonServices.AssemblyResolver;
 using CYVITIX.CommonServices.Tunnel;
 using CYVITIX.TunnelBasics;
 using CYVITIX.TunnelBasics.Config;

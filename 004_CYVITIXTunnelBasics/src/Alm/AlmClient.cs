@@ -192,10 +192,11 @@ namespace CYVITIX.TunnelBasics.Alm
          {
             object port = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Siemens\SWS\CommonData\Network", "TCPPortActive", "4410");
             // Falls back to 4410 when the value is missing or not an integer; TryParse leaves
-            // iPort at 0 on failure, so the default is reapplied only for null.
+            // iPort at 0 on failure, so the default is set again there.
             int iPort = 4410;
             if (port == null || !int.TryParse(port.ToString(), out iPort))
             {
+               iPort = 4410;
                m_Trace.Trace(TraceId.AlwaysOn, "<< TCPLocalPortActive.get could not read alm active port. return default");
             }
             return iPort;
