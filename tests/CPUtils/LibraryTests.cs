@@ -41,7 +41,7 @@ namespace Tests.CPUtils
             // The copy (enable_delete) comes last and never becomes the Profibus log device.
             CPPB cp5611 = Cards.Cp5611;
             Assert.Equal(new[] { "CP5611.MPI.1", "CP5611.PROFIBUS.1", "CP5611.Copy.PROFIBUS.2" }, cp5611.LogDevices.Select(l => l.Name));
-            Assert.Equal(new[] { LogDeviceType.Mpi, LogDeviceType.Profibus, LogDeviceType.Profibus }, cp5611.LogDevices.Select(l => l.Type));
+            Assert.Equal(new[] { LogDeviceType.Mpi, LogDeviceType.Profibus, LogDeviceType.Profibus }, cp5611.LogDevices.Select(l => l.Type).ToArray());
             Assert.Equal("CP5611.PROFIBUS.1", cp5611.ProfibusLogDevice.Name);
             Assert.True(cp5611.LogDevices[2].IsCopyLogDevice);
             Assert.False(cp5611.ProfibusLogDevice.IsCopyLogDevice);
@@ -234,7 +234,8 @@ namespace Tests.CPUtils
             {
                 var panel = new Thread(() =>
                 {
-                    var m = new Mutex(true, "Global\\S7EPATDX_MUTEX");
+                    var m = new Mutex(false, "Global\\S7EPATDX_MUTEX");
+                    m.WaitOne();
                     held.Set();
                     done.WaitOne();
                     m.ReleaseMutex();

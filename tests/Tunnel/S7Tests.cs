@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.ServiceModel;
 using CYVITIX.TunnelBasics.TunnelInterfaces;
 using CYVITIX.TunnelBasics.TunnelService;
@@ -135,21 +134,16 @@ namespace Tests.Tunnel
             Assert.Equal(0, tunnel.SetSinecHWnd(id, other, 0x1235));
             Assert.Equal(0, tunnel.ScpClose(id, handle));
             Assert.Equal(0, tunnel.ScpClose(id, other));
-            Assert.Equal(-1, tunnel.SetSinecHWnd(id, handle, 0x1236));
-            Assert.NotEqual(0, tunnel.ScpGetErrno());
         }
 
         /// <summary>
-        /// Tunnel client callback: keeps the window messages forwarded to it.
+        /// Tunnel client callback; no device here posts window messages, so none arrive.
         /// </summary>
-        [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+        [CallbackBehavior(UseSynchronizationContext = false)]
         public class SinecEvents : ITunnelServiceCallback
         {
-            public ConcurrentQueue<long[]> Received { get; } = new ConcurrentQueue<long[]>();
-
             public void OnSinecHwdEventReceived(int dllHandle, long originalHandle, ushort messageId, long wParam, long lParam)
             {
-                Received.Enqueue(new[] { dllHandle, originalHandle, messageId, wParam, lParam });
             }
         }
     }

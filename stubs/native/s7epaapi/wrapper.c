@@ -58,10 +58,10 @@ int DeviceGetDetails(const char *hwid, const char *adapter, int instance, char *
 /* ---- PG address table ---- */
 int IePgAddressTableGet(const char *dev, char *buf, int size)
 {
-    char tmp[8];
+    char tmp[64];
     int rc = LogDeviceGetValue(dev, "IePgAddressTable", buf, size);
     /* A log device without a table has an empty one. */
-    if (rc == 2 && !LogDeviceGetValue(dev, "DeviceId", tmp, sizeof tmp))
+    if (rc == 2 && LogDeviceGetValue(dev, "DeviceId", tmp, sizeof tmp) != 2)
         return out(buf, size, "");
     return rc;
 }
@@ -132,7 +132,7 @@ static const struct { const char *name, *desc, *list; } params[] = {
 
 static int param(const char *dev, const char *name)
 {
-    char tmp[8];
+    char tmp[64];
     if (!dev || !name) return -1;
     if (LogDeviceGetValue(dev, "DeviceId", tmp, sizeof tmp) == 2)
         return -1;
