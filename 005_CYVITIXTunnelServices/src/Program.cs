@@ -96,7 +96,7 @@ namespace CYVITIX.TunnelServices
         internal static ServiceHost OpenHost(object service, Type contract, Configuration configuration)
         {
             var host = new ServiceHost(service);
-            host.AddServiceEndpoint(contract, Binding(), Address(configuration, contract.Name.Substring(1)));
+            KnownTypesBehavior.Apply(host.AddServiceEndpoint(contract, Binding(), Address(configuration, contract.Name.Substring(1))));
             host.Open();
             return host;
         }

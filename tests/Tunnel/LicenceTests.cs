@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.ServiceModel;
-using System.Threading;
 using CYVITIX.CommonInterfaces.Tunnel;
-using CYVITIX.CommonServices.Tunnel;
 using CYVITIX.TunnelBasics.Alm;
 using Microsoft.Win32;
 using Xunit;
@@ -17,7 +13,7 @@ namespace Tests.Tunnel
     /// licence server is asked.
     /// </summary>
     [Collection(ServiceFixture.Collection)]
-    public class LicenceTests : IDisposable
+    public class LicenceTests
     {
         private const string AlmKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Siemens\AUTSW\Global";
         private const string PortKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Siemens\SWS\CommonData\Network";
@@ -25,17 +21,10 @@ namespace Tests.Tunnel
         private const int InterfaceCallFailed = 0x109;
 
         private readonly ServiceFixture m_Fixture;
-        private readonly AsyncCommands m_Commands;
 
         public LicenceTests(ServiceFixture fixture)
         {
             m_Fixture = fixture;
-            m_Commands = new AsyncCommands(fixture);
-        }
-
-        public void Dispose()
-        {
-            m_Commands.Dispose();
         }
 
         [Fact]
@@ -47,7 +36,7 @@ namespace Tests.Tunnel
         [Fact]
         public void CheckLicence_ReportsTheRefusedKeyExchange()
         {
-            var executed = m_Commands.Run((service, id) => service.CheckLicence(id));
+            var executed = m_Fixture.Run((service, id) => service.CheckLicence(id));
             Assert.Equal(Commands.CheckLicence, executed.Command);
             Assert.Equal(InterfaceCallFailed, executed.Result);
         }
@@ -101,57 +90,6 @@ namespace Tests.Tunnel
             {
                 Registry.SetValue(AlmKey, "Sharedpath", sharedPath);
             }
-        }
-    }
-
-    /// <summary>
-    /// Sends the configuration service's async commands as a client does: registered for state
-    /// notifications, it waits for the state whose last executed command has its request id.
-    /// </summary>
-    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public sealed class AsyncCommands : IConfigurationServiceCallback, IDisposable
-    {
-        private static int s_RequestId = 60000;
-        private readonly BlockingCollection<ConfigurationServiceResponse> m_Executed = new BlockingCollection<ConfigurationServiceResponse>();
-        private readonly ITunnelStateNotificationService m_Notifications;
-        private readonly Guid m_ClientId;
-
-        public AsyncCommands(ServiceFixture fixture)
-        {
-            Service = fixture.Open<IConfigurationService>();
-            m_Notifications = fixture.Open<ITunnelStateNotificationService>(this);
-            m_ClientId = m_Notifications.RegisterClient();
-        }
-
-        public IConfigurationService Service { get; }
-
-        public void OnServiceStateChanged(State state)
-        {
-            if (state.LastExecutedCommand != null)
-            {
-                m_Executed.Add(state.LastExecutedCommand);
-            }
-        }
-
-        public ConfigurationServiceResponse Run(Action<IConfigurationService, int> send)
-        {
-            var requestId = Interlocked.Increment(ref s_RequestId);
-            send(Service, requestId);
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            ConfigurationServiceResponse executed;
-            while (m_Executed.TryTake(out executed, (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)))
-            {
-                if (executed.RequestId == requestId)
-                {
-                    return executed;
-                }
-            }
-            throw new TimeoutException("request " + requestId + " was not executed");
-        }
-
-        public void Dispose()
-        {
-            m_Notifications.DeregisterClient(m_ClientId);
         }
     }
 }

@@ -44,13 +44,20 @@ namespace Tests.Tunnel
         /// <summary>A channel to the service of contract T (IConfigurationService, IStatisticService).</summary>
         public T Open<T>()
         {
-            return new ChannelFactory<T>(Program.Binding(), Address<T>(Server)).CreateChannel();
+            return Channel(new ChannelFactory<T>(Program.Binding(), Address<T>(Server)));
         }
 
         /// <summary>A duplex channel (ITunnelStateNotificationService, ITunnelService) calling back on callback.</summary>
         public T Open<T>(object callback)
         {
-            return new DuplexChannelFactory<T>(new InstanceContext(callback), Program.Binding(), Address<T>(Server)).CreateChannel();
+            return Channel(new DuplexChannelFactory<T>(new InstanceContext(callback), Program.Binding(), Address<T>(Server)));
+        }
+
+        /// <summary>A channel of the factory, with the known types that Mono's formatter needs.</summary>
+        public static T Channel<T>(ChannelFactory<T> factory)
+        {
+            KnownTypesBehavior.Apply(factory.Endpoint);
+            return factory.CreateChannel();
         }
 
         /// <summary>Activates server mode and opens a tunnel channel.</summary>

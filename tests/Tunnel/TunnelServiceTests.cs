@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using CYVITIX.CommonInterfaces.Tunnel;
@@ -40,7 +41,7 @@ namespace Tests.Tunnel
 
             Assert.Equal(0, config.ActivateClientModeSync());
             Assert.Equal(1, S7Imports.OnlDll_TunnelSwitchCheck());
-            Assert.ThrowsAny<CommunicationException>(() => m_Fixture.Open<ITunnelService>(new TunnelCallback()).Ping());
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", m_Fixture.Server.Port));
 
             var done = m_Fixture.Run((s, id) => s.ActivateServerMode(id));
             Assert.Equal(Commands.ActivateServerMode, done.Command);
@@ -52,7 +53,7 @@ namespace Tests.Tunnel
             Assert.Equal(1, S7Imports.OnlDll_TunnelSwitchCheck());
             Assert.Equal(0, m_Fixture.Run((s, id) => s.ActivateLocalMode(id)).Result);
             Assert.Equal(0, S7Imports.OnlDll_TunnelSwitchCheck());
-            Assert.ThrowsAny<CommunicationException>(() => m_Fixture.Open<ITunnelService>(new TunnelCallback()).Ping());
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", m_Fixture.Server.Port));
         }
 
         [Fact]
@@ -227,19 +228,20 @@ namespace Tests.Tunnel
             Environment.SetEnvironmentVariable(ConfigurationController.FolderSetting, folder);
             ConfigurationController.Instance.WriteServerConfig(second);
             Environment.SetEnvironmentVariable(ConfigurationController.FolderSetting, m_Fixture.ConfigFolder);
-            var start = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\"")
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CYVITIX.TunnelServices.exe") + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             start.EnvironmentVariables[ConfigurationController.FolderSetting] = folder;
             using (var process = Process.Start(start))
             {
                 try
                 {
-                    Assert.Contains("listening", process.StandardOutput.ReadLine());
-                    var secondConfig = new ChannelFactory<IConfigurationService>(Program.Binding(), ServiceFixture.Address<IConfigurationService>(second)).CreateChannel();
+                    Assert.Contains("listening", process.StandardOutput.ReadLine() ?? process.StandardError.ReadToEnd());
+                    var secondConfig = ServiceFixture.Channel(new ChannelFactory<IConfigurationService>(Program.Binding(), ServiceFixture.Address<IConfigurationService>(second)));
                     var config = m_Fixture.Open<IConfigurationService>();
                     Assert.Equal(-1, config.CheckClientConnection4ConfigSync(second));
 

@@ -23,7 +23,8 @@ namespace CYVITIX.ServiceAgents
 
         /// <summary>
         /// Connects to the tunnel server that the configuration names and returns its Ping;
-        /// a server that cannot be reached throws.
+        /// a server that cannot be reached throws. The channel is aborted, not closed: Mono's
+        /// duplex channel waits on Close for a receive loop that does not end.
         /// </summary>
         public int CheckConnection(IConfiguration configuration)
         {
@@ -33,11 +34,7 @@ namespace CYVITIX.ServiceAgents
             var factory = new DuplexChannelFactory<ITunnelService>(new InstanceContext(new NoCallback()), Program.Binding(), new EndpointAddress(address));
             try
             {
-                var channel = factory.CreateChannel();
-                var ret = channel.Ping();
-                ((ICommunicationObject)channel).Close();
-                factory.Close();
-                return ret;
+                return factory.CreateChannel().Ping();
             }
             finally
             {
