@@ -3,6 +3,7 @@ namespace CYVITIX.TunnelServices
     using System;
     using System.Collections.Generic;
     using System.ServiceModel;
+    using System.ServiceModel.Description;
     using System.Threading;
     using CYVITIX.CommonInterfaces.Tunnel;
     using CYVITIX.CommonServices.Tunnel;
@@ -91,11 +92,13 @@ namespace CYVITIX.TunnelServices
 
         /// <summary>
         /// Hosts the single instance on its address; the contract's name without its leading I
-        /// names the service.
+        /// names the service. Sessions are throttled as .NET Framework 4 does by default (Mono
+        /// keeps the older limit of 10, which registered clients soon reach).
         /// </summary>
         internal static ServiceHost OpenHost(object service, Type contract, Configuration configuration)
         {
             var host = new ServiceHost(service);
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 100 * Environment.ProcessorCount });
             KnownTypesBehavior.Apply(host.AddServiceEndpoint(contract, Binding(), Address(configuration, contract.Name.Substring(1))));
             host.Open();
             return host;

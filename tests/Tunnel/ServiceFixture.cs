@@ -85,6 +85,7 @@ namespace Tests.Tunnel
             finally
             {
                 notifications.DeregisterClient(clientId);
+                ((ICommunicationObject)notifications).Abort();
             }
         }
 

@@ -23,9 +23,9 @@ typedef struct {
     msg_t *first, *last;
     void *hwnd;
     unsigned short hwnd_msg;
-} dev_t_;
+} s7dev;
 
-static dev_t_ devs[MAX_HANDLES + 1];  /* handle = index, 0 unused */
+static s7dev devs[MAX_HANDLES + 1];  /* handle = index, 0 unused */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int last_errno, simulation, tunnel_switch;
 static void *sim_hwnd;
@@ -41,7 +41,7 @@ static int same_name(const uint16_t *a, const uint16_t *b)
     return *a == *b;
 }
 
-static dev_t_ *dev(int h) { return h > 0 && h <= MAX_HANDLES && devs[h].used ? &devs[h] : NULL; }
+static s7dev *dev(int h) { return h > 0 && h <= MAX_HANDLES && devs[h].used ? &devs[h] : NULL; }
 
 static int open_dev(const uint16_t *device, int async)
 {
@@ -66,7 +66,7 @@ int SCP_openW(const uint16_t *device) { return open_dev(device, 0); }
 
 int SCP_open_async(const uint16_t *device) { return open_dev(device, 1); }
 
-static int put(dev_t_ *d, uint32_t length, const void *buffer)
+static int put(s7dev *d, uint32_t length, const void *buffer)
 {
     msg_t *m = malloc(sizeof *m + length);
     if (!m) return fail(S7ONL_E_MEMORY);
@@ -79,7 +79,7 @@ static int put(dev_t_ *d, uint32_t length, const void *buffer)
 }
 
 /* Takes the oldest message; copies what fits into buffer, reports its full length. */
-static int take(dev_t_ *d, uint32_t buffer_length, void *buffer, uint32_t *data_length)
+static int take(s7dev *d, uint32_t buffer_length, void *buffer, uint32_t *data_length)
 {
     msg_t *m = d->first;
     *data_length = 0;
@@ -96,7 +96,7 @@ int SCP_send(int dllHandle, unsigned short length, const void *buffer)
 {
     int r;
     pthread_mutex_lock(&lock);
-    dev_t_ *d = dev(dllHandle);
+    s7dev *d = dev(dllHandle);
     r = d ? put(d, length, buffer) : fail(S7ONL_E_HANDLE);
     if (!r) last_errno = 0;
     pthread_mutex_unlock(&lock);
@@ -110,7 +110,7 @@ int SCP_receive(int dllHandle, short timeout, unsigned short *dataLength, unsign
     uint32_t n = 0;
     (void)timeout;
     pthread_mutex_lock(&lock);
-    dev_t_ *d = dev(dllHandle);
+    s7dev *d = dev(dllHandle);
     r = d ? take(d, bufferLength, buffer, &n) : fail(S7ONL_E_HANDLE);
     if (!r) last_errno = 0;
     *dataLength = (unsigned short)(n > 0xFFFF ? 0xFFFF : n);
@@ -123,7 +123,7 @@ int SCP_send_receive(int dllHandle, uint32_t snd_length, const void *snd_buffer,
 {
     int r;
     pthread_mutex_lock(&lock);
-    dev_t_ *d = dev(dllHandle);
+    s7dev *d = dev(dllHandle);
     *DataLength = 0;
     r = d ? put(d, snd_length, snd_buffer) : fail(S7ONL_E_HANDLE);
     if (!r) r = take(d, rcv_length, rcv_buffer, DataLength);
@@ -136,7 +136,7 @@ int SCP_close(int dllHandle)
 {
     int r = 0;
     pthread_mutex_lock(&lock);
-    dev_t_ *d = dev(dllHandle);
+    s7dev *d = dev(dllHandle);
     if (!d) r = fail(S7ONL_E_HANDLE);
     else {
         while (d->first) { msg_t *m = d->first; d->first = m->next; free(m); }
@@ -153,7 +153,7 @@ int SetSinecHWndMsg(int dllHandle, void *hSinecHandle, unsigned short message)
 {
     int r = 0;
     pthread_mutex_lock(&lock);
-    dev_t_ *d = dev(dllHandle);
+    s7dev *d = dev(dllHandle);
     if (!d) r = fail(S7ONL_E_HANDLE);
     else { d->hwnd = hSinecHandle; d->hwnd_msg = message; last_errno = 0; }
     pthread_mutex_unlock(&lock);
