@@ -23,16 +23,23 @@ namespace Tests.Tunnel
         private static readonly DateTime End = Start.AddYears(1);
 
         private readonly ServiceFixture m_Fixture;
-        private readonly IConfigurationService m_Service;
         private readonly string m_Folder;
         private readonly List<X509Certificate2> m_Made = new List<X509Certificate2>();
 
         public CertificateTests(ServiceFixture fixture)
         {
             m_Fixture = fixture;
-            m_Service = fixture.Open<IConfigurationService>();
             m_Folder = Path.Combine(fixture.ConfigFolder, "certificates");
             Directory.CreateDirectory(m_Folder);
+        }
+
+        /// <summary>
+        /// A new channel for each call: under Mono a channel connects when it is made, and the
+        /// service accepts no other client while a connected channel sends nothing.
+        /// </summary>
+        private IConfigurationService Service
+        {
+            get { return m_Fixture.Open<IConfigurationService>(); }
         }
 
         public void Dispose()
@@ -53,7 +60,7 @@ namespace Tests.Tunnel
             var httpFile = MakeCertificateFile(out http);
             var httpsFile = MakeCertificateFile(out https);
 
-            var imported = m_Service.ImportCertificateSync(Modes.ModeHttp, httpFile);
+            var imported = Service.ImportCertificateSync(Modes.ModeHttp, httpFile);
             Assert.Equal((int)Result.Ok, imported.Result);
             Assert.Equal(http.Thumbprint, ((CertificateData)imported.Data).Thumbprint);
             Assert.Equal(http.GetNameInfo(X509NameType.SimpleName, true), ((CertificateData)imported.Data).Name);
@@ -77,7 +84,7 @@ namespace Tests.Tunnel
             AddToStore(root, StoreName.Root);
             AddToStore(my, StoreName.My);
 
-            var http = (CertificateData[])m_Service.GetCertificatesFromStoreSync(Modes.ModeHttp).Data;
+            var http = (CertificateData[])Service.GetCertificatesFromStoreSync(Modes.ModeHttp).Data;
             Assert.Contains(http, c => c.Thumbprint == root.Thumbprint && c.Mode == Modes.ModeHttp
                 && c.Name == root.GetNameInfo(X509NameType.SimpleName, true));
             Assert.DoesNotContain(http, c => c.Thumbprint == my.Thumbprint);
@@ -100,7 +107,7 @@ namespace Tests.Tunnel
             var httpFile = Path.Combine(m_Folder, "exported-http.cer");
             var httpsFile = Path.Combine(m_Folder, "exported-https.cer");
 
-            Assert.Equal((int)Result.Ok, m_Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, httpFile).Result);
+            Assert.Equal((int)Result.Ok, Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, httpFile).Result);
             Assert.Equal(root.RawData, File.ReadAllBytes(httpFile));
             var executed = m_Fixture.Run((service, id) => service.ExportCertificate(id, my.Thumbprint, Modes.ModeHttps, httpsFile));
             Assert.Equal((int)Result.Ok, executed.Result);
@@ -117,9 +124,9 @@ namespace Tests.Tunnel
             var file = Path.Combine(m_Folder, "created.cer");
             var wellFormed = new List<string> { "tunnel.example", "host-1" };
 
-            Assert.Equal((int)Result.NoSuccess, m_Service.CreateImportCertificateSync(file).Result);
-            Assert.Equal((int)Result.NoSuccess, m_Service.CreateUserAuthCertificateSync("user", Start, End, file).Result);
-            Assert.Equal((int)Result.NoSuccess, m_Service.CreateExportCertificate(Modes.ModeHttps, "server", Start, End, file, wellFormed).Result);
+            Assert.Equal((int)Result.NoSuccess, Service.CreateImportCertificateSync(file).Result);
+            Assert.Equal((int)Result.NoSuccess, Service.CreateUserAuthCertificateSync("user", Start, End, file).Result);
+            Assert.Equal((int)Result.NoSuccess, Service.CreateExportCertificate(Modes.ModeHttps, "server", Start, End, file, wellFormed).Result);
             Assert.Equal((int)Result.NoSuccess, m_Fixture.Run((service, id) => service.CreateImportCertificate(id, file)).Result);
             Assert.Equal((int)Result.NoSuccess, m_Fixture.Run((service, id) => service.CreateUserAuthCertificate(id, "user", Start, End, file)).Result);
             Assert.False(File.Exists(file));
@@ -132,7 +139,7 @@ namespace Tests.Tunnel
             foreach (var name in new[] { "under_score.example", "-lead.example", "trail-.example", "two..dots", "", new string('a', 64) + ".example" })
             {
                 var names = new List<string> { "tunnel.example", name };
-                Assert.Equal((int)Result.InvalidSan, m_Service.CreateExportCertificate(Modes.ModeHttps, "server", Start, End, file, names).Result);
+                Assert.Equal((int)Result.InvalidSan, Service.CreateExportCertificate(Modes.ModeHttps, "server", Start, End, file, names).Result);
             }
         }
 
@@ -145,12 +152,12 @@ namespace Tests.Tunnel
             var garbage = Path.Combine(m_Folder, "garbage.cer");
             File.WriteAllText(garbage, "no certificate");
 
-            Assert.Equal((int)Result.InvalidParam, m_Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, "").Result);
-            Assert.Equal((int)Result.NoSuccess, m_Service.ExportCertificateSync("00", Modes.ModeHttp, Path.Combine(m_Folder, "unknown.cer")).Result);
-            Assert.Equal((int)Result.Unauthorized, m_Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, Path.Combine(m_Folder, "no-folder", "x.cer")).Result);
-            Assert.Equal((int)Result.InvalidParam, m_Service.ImportCertificateSync(Modes.ModeHttp, "").Result);
-            Assert.Equal((int)Result.FailExportCert, m_Service.ImportCertificateSync(Modes.ModeHttp, Path.Combine(m_Folder, "missing.cer")).Result);
-            Assert.Equal((int)Result.Unauthorized, m_Service.ImportCertificateSync(Modes.ModeHttps, garbage).Result);
+            Assert.Equal((int)Result.InvalidParam, Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, "").Result);
+            Assert.Equal((int)Result.NoSuccess, Service.ExportCertificateSync("00", Modes.ModeHttp, Path.Combine(m_Folder, "unknown.cer")).Result);
+            Assert.Equal((int)Result.Unauthorized, Service.ExportCertificateSync(root.Thumbprint, Modes.ModeHttp, Path.Combine(m_Folder, "no-folder", "x.cer")).Result);
+            Assert.Equal((int)Result.InvalidParam, Service.ImportCertificateSync(Modes.ModeHttp, "").Result);
+            Assert.Equal((int)Result.FailExportCert, Service.ImportCertificateSync(Modes.ModeHttp, Path.Combine(m_Folder, "missing.cer")).Result);
+            Assert.Equal((int)Result.Unauthorized, Service.ImportCertificateSync(Modes.ModeHttps, garbage).Result);
         }
 
         /// <summary>

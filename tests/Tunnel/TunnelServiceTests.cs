@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using CYVITIX.CommonInterfaces.Tunnel;
 using CYVITIX.CommonServices.Tunnel;
@@ -225,9 +226,11 @@ namespace Tests.Tunnel
         {
             var second = new Configuration { Port = ServiceFixture.FreePorts(4) };
             var folder = Path.Combine(m_Fixture.ConfigFolder, "second");
-            Environment.SetEnvironmentVariable(ConfigurationController.FolderSetting, folder);
-            ConfigurationController.Instance.WriteServerConfig(second);
-            Environment.SetEnvironmentVariable(ConfigurationController.FolderSetting, m_Fixture.ConfigFolder);
+            Directory.CreateDirectory(folder);
+            using (var file = File.Create(Path.Combine(folder, ConfigurationController.ServerFileName)))
+            {
+                new DataContractSerializer(typeof(Configuration)).WriteObject(file, second);
+            }
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CYVITIX.TunnelServices.exe") + "\"")
             {
                 UseShellExecute = false,

@@ -334,9 +334,9 @@ namespace CYVITIX.TunnelBasics.Certificates
             X509Store store = new X509Store(storeName, storelocation);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certificates = store.Certificates;
-            store.Close();
 
             X509Certificate2Collection selectedCert = certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+            store.Close();
             byte[] certArray = selectedCert.Export(X509ContentType.Cert); //extract cert as byte array
 
             return WriteCertificateArrayToFile(certArray, filePath);
@@ -804,9 +804,9 @@ namespace CYVITIX.TunnelBasics.Certificates
             X509Store store = new X509Store(storeName, storelocation);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certificates = store.Certificates;
-            store.Close();
 
             X509Certificate2Collection selectedCert = certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+            store.Close();
             byte[] certArray = selectedCert.Export(X509ContentType.Cert); //extract cert as byte array
 
             //R1, otherwise Server Authentication error for wcf
