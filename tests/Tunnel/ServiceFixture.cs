@@ -27,6 +27,10 @@ namespace Tests.Tunnel
 
         public ServiceFixture()
         {
+            // Mono's WCF holds a pool thread per open session at each end, and the tests' sessions
+            // and the service's share this process: Mono's limit of 100 per CPU is soon reached.
+            ThreadPool.SetMaxThreads(1000, 1000);
+            ThreadPool.SetMinThreads(64, 64);
             ConfigFolder = Path.Combine(Path.GetTempPath(), "tunnel-test-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable(ConfigurationController.FolderSetting, ConfigFolder);
             Environment.SetEnvironmentVariable(TraceManaged.FileSetting, Path.Combine(ConfigFolder, "trace.log"));
@@ -77,15 +81,17 @@ namespace Tests.Tunnel
             var watcher = new StateWatcher();
             var notifications = Open<ITunnelStateNotificationService>(watcher);
             var clientId = notifications.RegisterClient();
+            var service = Open<IConfigurationService>();
             try
             {
-                command(Open<IConfigurationService>(), requestId);
+                command(service, requestId);
                 return watcher.WaitFor(s => s.LastExecutedCommand?.RequestId == requestId, 30)?.LastExecutedCommand;
             }
             finally
             {
                 notifications.DeregisterClient(clientId);
                 ((ICommunicationObject)notifications).Abort();
+                ((ICommunicationObject)service).Abort();
             }
         }
 
