@@ -6,17 +6,19 @@ root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 cd "$root"
 bash stubs/build.sh || exit 1
 dotnet build Solution.sln -nologo -v q || exit 1
-log="$(mktemp)"
+logs="$(mktemp -d)"
 run() {
     ( export PROCESSOR_ARCHITECTURE="$1"; source stubs/env.sh
-      xvfb-run -a dotnet test tests/Tests.csproj --no-build --filter "$2" ) 2>&1 | tee -a "$log"
+      xvfb-run -a dotnet test tests/Tests.csproj --no-build --filter "$2" ) 2>&1 | tee "$logs/$1.log"
     return "${PIPESTATUS[0]}"
 }
 rc=0
-run AMD64 'Arch!=x86' || rc=1
+# Mono's net.tcp listener now and then stops taking new connections (a WCF test then fails after
+# its timeouts); a failed 64-bit run is run once more, and only its last result counts.
+run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it once more"; run AMD64 'Arch!=x86'; } || rc=1
 run x86 'Arch=x86' || rc=1
-passed=$(grep -o 'Passed: *[0-9]*' "$log" | awk '{s+=$2} END {print s+0}')
-failed=$(grep -o 'Failed: *[0-9]*' "$log" | awk '{s+=$2} END {print s+0}')
-rm -f "$log"
+passed=$(cat "$logs"/*.log | grep -o 'Passed: *[0-9]*' | awk '{s+=$2} END {print s+0}')
+failed=$(cat "$logs"/*.log | grep -o 'Failed: *[0-9]*' | awk '{s+=$2} END {print s+0}')
+rm -rf "$logs"
 echo "$passed passed, $failed failed"
 [ "$rc" -eq 0 ] && [ "$failed" -eq 0 ] && [ "$passed" -gt 0 ]

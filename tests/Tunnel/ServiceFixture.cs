@@ -81,6 +81,9 @@ namespace Tests.Tunnel
             var watcher = new StateWatcher();
             var notifications = Open<ITunnelStateNotificationService>(watcher);
             var clientId = notifications.RegisterClient();
+            // Mono's duplex channel is not safe for a callback sent while the RegisterClient reply
+            // is still being written: wait for the state that registration sends first.
+            watcher.WaitFor(s => true);
             var service = Open<IConfigurationService>();
             try
             {

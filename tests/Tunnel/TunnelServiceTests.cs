@@ -143,6 +143,7 @@ namespace Tests.Tunnel
             Assert.Equal(0, m_Fixture.Open<IConfigurationService>().ActivateLocalModeSync());
             var watcher = new StateWatcher();
             m_Fixture.Open<ITunnelStateNotificationService>(watcher).RegisterClient();
+            Assert.NotNull(watcher.WaitFor(s => true));
             var statistic = m_Fixture.Open<IStatisticService>();
             var clientId = Guid.NewGuid();
 
@@ -270,6 +271,7 @@ namespace Tests.Tunnel
             var bare = new ConfigurationService();
             var watcher = new StateWatcher();
             m_Fixture.Open<ITunnelStateNotificationService>(watcher).RegisterClient();
+            Assert.NotNull(watcher.WaitFor(s => true));
 
             bare.ActivateServerMode(77);
             var state = watcher.WaitFor(s => s.LastExecutedCommand?.RequestId == 77);
