@@ -8,13 +8,20 @@ bash stubs/build.sh || exit 1
 dotnet build Solution.sln -nologo -v q || exit 1
 logs="$(mktemp -d)"
 run() {
+    # in a session of its own, so that a run that hangs can be ended with all its processes
     ( export PROCESSOR_ARCHITECTURE="$1"; source stubs/env.sh
-      xvfb-run -a dotnet test tests/Tests.csproj --no-build --filter "$2" ) 2>&1 | tee "$logs/$1.log"
-    return "${PIPESTATUS[0]}"
+      exec setsid xvfb-run -a dotnet test tests/Tests.csproj --no-build --filter "$2" ) > "$logs/$1.log" 2>&1 &
+    local pid=$! waited=0
+    while kill -0 "$pid" 2>/dev/null && [ "$waited" -lt 300 ]; do sleep 1; waited=$((waited + 1)); done
+    kill -KILL -- "-$pid" 2>/dev/null
+    wait "$pid"; local code=$?
+    cat "$logs/$1.log"
+    return "$code"
 }
 rc=0
-# Mono's net.tcp listener now and then stops taking new connections (a WCF test then fails after
-# its timeouts); a failed 64-bit run is run once more, and only its last result counts.
+# Mono's WCF over net.tcp now and then stalls a call (a test then fails after its timeouts, or the
+# run hangs and is ended after 300 s); a failed 64-bit run is run once more, and only its last
+# result counts.
 run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it once more"; run AMD64 'Arch!=x86'; } || rc=1
 run x86 'Arch=x86' || rc=1
 passed=$(cat "$logs"/*.log | grep -o 'Passed: *[0-9]*' | awk '{s+=$2} END {print s+0}')
