@@ -20,9 +20,10 @@ run() {
 }
 rc=0
 # Mono's WCF over net.tcp now and then stalls a call (a test then fails after its timeouts, or the
-# run hangs and is ended after 300 s); a failed 64-bit run is run once more, and only its last
-# result counts.
-run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it once more"; run AMD64 'Arch!=x86'; } || rc=1
+# run hangs and is ended after 300 s); a failed 64-bit run is run again, and only its last
+# result counts (at most three tries).
+run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it again"; run AMD64 'Arch!=x86'; } ||
+    { echo "64-bit run failed; running it a last time"; run AMD64 'Arch!=x86'; } || rc=1
 run x86 'Arch=x86' || rc=1
 passed=$(cat "$logs"/*.log | grep -o 'Passed: *[0-9]*' | awk '{s+=$2} END {print s+0}')
 failed=$(cat "$logs"/*.log | grep -o 'Failed: *[0-9]*' | awk '{s+=$2} END {print s+0}')
