@@ -19,9 +19,10 @@ run() {
     return "$code"
 }
 rc=0
-# Mono's WCF over net.tcp now and then stalls a call (a test then fails after its timeouts, or the
-# run hangs and is ended after 300 s); a failed 64-bit run is run again, and only its last
-# result counts (at most three tries).
+# Mono's net.tcp listener can drop a connection that it accepts while another session of the
+# same service is closing; that client then waits until it is reset (a test fails after minutes,
+# or the run hangs and is ended after 300 s). The tunnel tests avoid it where they can; a failed
+# 64-bit run is run again, and only its last result counts (at most three tries).
 run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it again"; run AMD64 'Arch!=x86'; } ||
     { echo "64-bit run failed; running it a last time"; run AMD64 'Arch!=x86'; } || rc=1
 run x86 'Arch=x86' || rc=1

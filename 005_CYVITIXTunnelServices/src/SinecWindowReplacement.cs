@@ -152,8 +152,9 @@ namespace CYVITIX.TunnelServices
                 try
                 {
                     // The window belongs to the pump thread, so a close from another thread must
-                    // be marshalled through Invoke.
-                    if (m_HiddenWindow.InvokeRequired)
+                    // be marshalled through Invoke; with no loop (registration failed) nothing
+                    // would run the Invoke, and the window is closed here.
+                    if (m_ThreadContext != null && m_HiddenWindow.InvokeRequired)
                     {
                         m_HiddenWindow.Invoke(new Action(m_HiddenWindow.Close));
                     }

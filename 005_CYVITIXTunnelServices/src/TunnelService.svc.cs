@@ -437,6 +437,10 @@ namespace CYVITIX.TunnelServices
                 var callbackChannel = OperationContext.Current.GetCallbackChannel<ITunnelServiceCallback>();
                 if (m_SinecWindows != null)
                 {
+                    // A replaced window is disposed as ScpClose disposes one, ending its pump.
+                    if (m_SinecWindows.TryRemove(dllHandle, out var replaced))
+                        replaced.Dispose();
+
                     m_SinecWindows[dllHandle] = new SinecWindowReplacement
                     {
                         DllHandle = dllHandle,

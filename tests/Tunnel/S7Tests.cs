@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.ServiceModel;
+using CYVITIX.CommonInterfaces.Tunnel;
 using CYVITIX.TunnelBasics.TunnelInterfaces;
 using CYVITIX.TunnelBasics.TunnelService;
 using Xunit;
@@ -132,8 +135,44 @@ namespace Tests.Tunnel
             // with the device: the device's answer comes back.
             Assert.Equal(0, tunnel.SetSinecHWndMsg(id, handle, 0x1234, 0x401));
             Assert.Equal(0, tunnel.SetSinecHWnd(id, other, 0x1235));
+
+            // A handle registered again replaces its window; the close leaves no pump of it.
+            Assert.Equal(0, tunnel.SetSinecHWndMsg(id, handle, 0x1236, 0x402));
+            Assert.Contains(PumpThread(handle), Threads());
             Assert.Equal(0, tunnel.ScpClose(id, handle));
             Assert.Equal(0, tunnel.ScpClose(id, other));
+            for (var i = 0; i < 50 && Threads().Contains(PumpThread(handle)); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.DoesNotContain(PumpThread(handle), Threads());
+
+            // A refused registration starts no loop, and the mode switch that disposes its window
+            // does not wait for one.
+            Assert.Equal(-1, tunnel.SetSinecHWndMsg(id, 99, 0x55, 0x401));
+            Assert.Equal(0, m_Fixture.Open<IConfigurationService>().ActivateLocalModeSync());
+        }
+
+        /// <summary>The pump thread's name as Linux keeps it: Mono hands Thread.Name on, cut to 15 characters.</summary>
+        private static string PumpThread(int handle)
+        {
+            var name = "MessagePump_" + handle;
+            return name.Substring(0, Math.Min(15, name.Length));
+        }
+
+        private static string[] Threads()
+        {
+            return Directory.GetDirectories("/proc/self/task").Select(task =>
+            {
+                try
+                {
+                    return File.ReadAllText(Path.Combine(task, "comm")).Trim();
+                }
+                catch (IOException)
+                {
+                    return "";
+                }
+            }).ToArray();
         }
 
         /// <summary>

@@ -74,30 +74,28 @@ namespace Tests.Tunnel
         /// <summary>
         /// Sends an async command with a fresh request id (e.g. (s, id) => s.CheckLicence(id)) and
         /// returns it as the state's last executed command once executed, or null after 30 s.
+        /// One registered state client and one configuration channel serve every Run: Mono's TCP
+        /// listener drops a connection that it accepts while a session of the same service is
+        /// being closed (the connection then waits until it is reset), so Runs close none.
         /// </summary>
         public ConfigurationServiceResponse Run(Action<IConfigurationService, int> command)
         {
             var requestId = Interlocked.Increment(ref s_RequestId);
-            var watcher = new StateWatcher();
-            var notifications = Open<ITunnelStateNotificationService>(watcher);
-            var clientId = notifications.RegisterClient();
-            // Mono's duplex channel is not safe for a callback sent while the RegisterClient reply
-            // is still being written: wait for the state that registration sends first.
-            watcher.WaitFor(s => true);
-            var service = Open<IConfigurationService>();
-            try
+            if (m_Service == null)
             {
-                command(service, requestId);
-                return watcher.WaitFor(s => s.LastExecutedCommand?.RequestId == requestId, 30)?.LastExecutedCommand;
+                m_Watcher = new StateWatcher();
+                Open<ITunnelStateNotificationService>(m_Watcher).RegisterClient();
+                // Mono's duplex channel is not safe for a callback sent while the RegisterClient
+                // reply is still being written: wait for the state that registration sends first.
+                m_Watcher.WaitFor(s => true);
+                m_Service = Open<IConfigurationService>();
             }
-            finally
-            {
-                notifications.DeregisterClient(clientId);
-                ((ICommunicationObject)notifications).Abort();
-                ((ICommunicationObject)service).Abort();
-            }
+            command(m_Service, requestId);
+            return m_Watcher.WaitFor(s => s.LastExecutedCommand?.RequestId == requestId, 30)?.LastExecutedCommand;
         }
 
+        private StateWatcher m_Watcher;
+        private IConfigurationService m_Service;
         private static int s_RequestId = 1000;
 
         public static EndpointAddress Address<T>(Configuration configuration)

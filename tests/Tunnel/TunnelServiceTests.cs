@@ -255,8 +255,10 @@ namespace Tests.Tunnel
                     Assert.Equal(263, config.CheckClientConnection4ConfigSync(null));
                     Assert.Equal(263, m_Fixture.Run((s, id) => s.CheckClientConnection4Config(id, null)).Result);
 
+                    // Main returns at once; Mono's shutdown then takes up to about 30 s while this
+                    // process still holds a session to it.
                     process.StandardInput.Close();
-                    Assert.True(process.WaitForExit(20000));
+                    Assert.True(process.WaitForExit(60000));
                 }
                 finally
                 {
