@@ -12,17 +12,16 @@ run() {
     ( export PROCESSOR_ARCHITECTURE="$1"; source stubs/env.sh
       exec setsid xvfb-run -a dotnet test tests/Tests.csproj --no-build --filter "$2" ) > "$logs/$1.log" 2>&1 &
     local pid=$! waited=0
-    while kill -0 "$pid" 2>/dev/null && [ "$waited" -lt 300 ]; do sleep 1; waited=$((waited + 1)); done
+    while kill -0 "$pid" 2>/dev/null && [ "$waited" -lt 180 ]; do sleep 1; waited=$((waited + 1)); done
     kill -KILL -- "-$pid" 2>/dev/null
     wait "$pid"; local code=$?
     cat "$logs/$1.log"
     return "$code"
 }
 rc=0
-# Mono's net.tcp listener can drop a connection that it accepts while another session of the
-# same service is closing; that client then waits until it is reset (a test fails after minutes,
-# or the run hangs and is ended after 300 s). The tunnel tests avoid it where they can; a failed
-# 64-bit run is run again, and only its last result counts (at most three tries).
+# Mono's net.tcp listener now and then leaves an accepted connection unanswered; its client then
+# waits until the socket is reset (a test fails after minutes, or the run hangs and is ended after
+# 180 s). A failed 64-bit run is run again, and only its last result counts (at most three tries).
 run AMD64 'Arch!=x86' || { echo "64-bit run failed; running it again"; run AMD64 'Arch!=x86'; } ||
     { echo "64-bit run failed; running it a last time"; run AMD64 'Arch!=x86'; } || rc=1
 run x86 'Arch=x86' || rc=1

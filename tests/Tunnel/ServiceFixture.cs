@@ -74,9 +74,10 @@ namespace Tests.Tunnel
         /// <summary>
         /// Sends an async command with a fresh request id (e.g. (s, id) => s.CheckLicence(id)) and
         /// returns it as the state's last executed command once executed, or null after 30 s.
-        /// One registered state client and one configuration channel serve every Run: Mono's TCP
-        /// listener drops a connection that it accepts while a session of the same service is
-        /// being closed (the connection then waits until it is reset), so Runs close none.
+        /// One registered state client and one configuration channel serve every Run: Mono's
+        /// net.tcp listener now and then leaves a connection that it has accepted unanswered (its
+        /// client waits for the preamble ack until the socket is reset), and fewer connections
+        /// meet that less often.
         /// </summary>
         public ConfigurationServiceResponse Run(Action<IConfigurationService, int> command)
         {
