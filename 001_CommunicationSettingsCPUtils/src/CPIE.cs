@@ -70,11 +70,11 @@ namespace CommunicationSettings.CPUtils
         public string GetNetParams(out int error)
         {
 
-            return (OpcInterfaceManager.ReadFromDll(OpcInterfaceDlls.EP1613,
+            return Convert.ToString(OpcInterfaceManager.ReadFromDll(OpcInterfaceDlls.EP1613,
                 "OPC_CP1613_NetParams",
                 GetOpcInterfaceParameter("NetParams"),
                 out error,
-                true)).ToString();
+                true));
         }
 
         /// <summary>

@@ -1104,7 +1104,8 @@ namespace CommunicationSettings.CPUtils
             if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Siemens\\Shared Tools\\S7DOS64");
-                Simatic_OAM = (string)key.GetValue("Simatic_Oam");
+                Simatic_OAM = (string)key?.GetValue("Simatic_Oam");
+                key?.Close();
             }
             else
             {
@@ -1124,7 +1125,8 @@ namespace CommunicationSettings.CPUtils
             if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Siemens\\Shared Tools\\S7DOS64");
-                Simatic_OAM_DATA = (string)key.GetValue("Simatic_Oam_Data");
+                Simatic_OAM_DATA = (string)key?.GetValue("Simatic_Oam_Data");
+                key?.Close();
             }
             else
             {

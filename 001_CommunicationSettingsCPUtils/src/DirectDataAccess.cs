@@ -106,6 +106,7 @@ namespace CommunicationSettings.CPUtils
                 {
                     RegistryKey lognameSubKey = Registry.LocalMachine.OpenSubKey(regpath_logDevices, true);
                     lognameSubKey.DeleteSubKeyTree(deviceName);
+                    lognameSubKey.Close();
                 }
             }
             catch (Exception e)
@@ -141,6 +142,10 @@ namespace CommunicationSettings.CPUtils
             RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
 
             RecurseCopyRegKey(sourceKey, destinationKey);
+            sourceKey.Close();
+            destinationKey.Close();
+            destinationParentKey.Close();
+            parentKey.Close();
             LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, "CopyRegKey: {0},{1},{2},{3}", parent, keyNameToCopy, destinationParent, newKeyName);
 
             // Returns true whenever no exception occurs, so a false result never happens.
@@ -157,7 +162,7 @@ namespace CommunicationSettings.CPUtils
             // Traverse through all Values and write to destiniation Key
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object objValue = sourceKey.GetValue(valueName);
+                object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                 // The value kind is passed on so that DWORD, multi-string and binary values keep
                 // their registry type.
@@ -172,6 +177,8 @@ namespace CommunicationSettings.CPUtils
                 RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
                 RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
                 RecurseCopyRegKey(sourceSubKey, destSubKey);
+                sourceSubKey.Close();
+                destSubKey.Close();
             }
             LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, "RecurseCopyRegKey: src={0},dst={1}", sourceKey, destinationKey);
         }

@@ -368,16 +368,20 @@ namespace CommunicationSettings.CPUtils
                 // written as "true" or "false"; on 32-bit systems it comes from the NDI value and
                 // the flags are written as "YES" or "NO".
                 var logDevVal = GetLogDeviceValue(logdevice, "DefLogDevice", out error);
-                // Each following call overwrites the error, so only the result of the last
-                // SetLogDeviceNdiValue is returned.
+                // A failed lookup or creation ends here with its error; after that only the
+                // result of the last SetLogDeviceNdiValue is returned.
+                if (error != 0) return;
                 CreateLogDeviceFromDef64(logDevVal, newLogdeviceName, out error);
+                if (error != 0) return;
                 SetLogDeviceNdiValue(newLogdeviceName, "enable_delete", "true", out error);
                 SetLogDeviceNdiValue(newLogdeviceName, "Hidden", isHidden ? "true" : "false", out error);
             }
             else
             {
                 var logDevVal = GetLogDeviceNdiValue(logdevice, "DefLogDevice", out error);
+                if (error != 0) return;
                 CreateLogDeviceFromDef64(logDevVal, newLogdeviceName, out error);
+                if (error != 0) return;
                 SetLogDeviceNdiValue(newLogdeviceName, "enable_delete", "YES", out error);
                 SetLogDeviceNdiValue(newLogdeviceName, "Hidden", isHidden ? "YES" : "NO", out error);
             }

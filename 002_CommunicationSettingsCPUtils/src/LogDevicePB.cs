@@ -960,8 +960,8 @@ namespace CommunicationSettings.CPUtils
 		/// </summary>
 		public BusParameters GetBusParameters(BusProfile profile, BaudRateEnum baudRate, bool useCurrentProfile, out int error)
 		{
-			// The finally block deletes whatever name this holds, so it must name the temporary
-			// device or the live one and never anything else.
+			// The finally block deletes this name only when it names the temporary device; the live
+			// one that a non-administrator reads is kept.
 			string text = string.Empty;
 			// Starts as true so that a failed role check still takes the temporary-device path, as
 			// the log message below states.
@@ -971,6 +971,7 @@ namespace CommunicationSettings.CPUtils
 				WindowsIdentity current = WindowsIdentity.GetCurrent();
 				WindowsPrincipal windowsPrincipal = new WindowsPrincipal(current);
 				flag = windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
+				current.Dispose();
 			}
 			catch
 			{
@@ -1113,8 +1114,8 @@ namespace CommunicationSettings.CPUtils
 			finally
 			{
 				// Runs even after an exception, so the temporary device does not outlive the call.
-				// For a non-administrator the name here is the live device's own name.
-				int num = S7EpaApiWrapper.Instance.DeleteTemporaryLogDevice(text);
+				// For a non-administrator the name here is the live device's own name, which is kept.
+				int num = flag ? S7EpaApiWrapper.Instance.DeleteTemporaryLogDevice(text) : 0;
 				if (num != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);

@@ -44,9 +44,10 @@ namespace CYVITIX.TunnelServices
         {
             // With no subscriber there is no one to run the command, so it is recorded as the last
             // executed command with result 260, letting state observers see that it failed.
-            if (NewCommand != null)
+            var newCommand = NewCommand;
+            if (newCommand != null)
             {
-                Task.Run(() => NewCommand(this, new NewCommandEventArgs { Command = command }));
+                Task.Run(() => newCommand(this, new NewCommandEventArgs { Command = command }));
                 return;
             }
             m_Trace.Trace(1, "S7TunnelConfigurationService.ActivateLocalMode ERROR no observer found! tunnel manager not initialized?");

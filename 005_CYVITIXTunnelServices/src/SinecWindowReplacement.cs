@@ -184,6 +184,8 @@ namespace CYVITIX.TunnelServices
                 Application.RemoveMessageFilter(m_Filter);
                 m_Filter = null;
             }
+
+            m_MessagePumpRunning.Close();
         }
 
         /// <summary>

@@ -207,6 +207,11 @@ namespace CYVITIX.TunnelServices
                 m_Trace.Trace(TraceId.Trace, ">> S7TunnelService.ScpSend unknown client!!");
                 result = -1;
             }
+            else if (!clientInfo.S7DosHandles.Contains(dllHandle))
+            {
+                m_Trace.Trace(TraceId.Error, "S7TunnelService.ScpSend client " + clientId + " tries to send on a handle not opened by him");
+                result = 266;
+            }
             else
             {
                 try
@@ -250,6 +255,11 @@ namespace CYVITIX.TunnelServices
             {
                 m_Trace.Trace(TraceId.Trace, ">> S7TunnelService.ScpReceive unknown client!!");
             }
+            else if (!clientInfo.S7DosHandles.Contains(dllHandle))
+            {
+                m_Trace.Trace(TraceId.Error, "S7TunnelService.ScpReceive client " + clientId + " tries to receive on a handle not opened by him");
+                result.OperationResult = 266;
+            }
             else
             {
                 ushort rcvLenTmp = bufferLength;
@@ -289,6 +299,11 @@ namespace CYVITIX.TunnelServices
             if (!m_ClientList.TryGetValue(clientId, out var clientInfo))
             {
                 m_Trace.Trace(TraceId.Trace, ">> S7TunnelService.ScpSendReceive unknown client!!");
+            }
+            else if (!clientInfo.S7DosHandles.Contains(dllHandle))
+            {
+                m_Trace.Trace(TraceId.Error, "S7TunnelService.ScpSendReceive client " + clientId + " tries to use a handle not opened by him");
+                result.OperationResult = 266;
             }
             else
             {
@@ -658,8 +673,8 @@ namespace CYVITIX.TunnelServices
             }
             finally
             {
-                // reenable the timer
-                if (m_TimerKeepAliveChecker != null)
+                // reenable the timer, unless the service was disposed meanwhile
+                if (m_TimerKeepAliveChecker != null && !m_IsDisposed)
                     m_TimerKeepAliveChecker.Start();
             }
         }

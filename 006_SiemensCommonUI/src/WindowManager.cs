@@ -94,41 +94,47 @@ namespace Siemens.Common.UI
 
             bool? result;
 
-            // With a dialog already on the stack, the new one is owned by the topmost window and
-            // centered over it; an empty stack means a centered window with no owner.
-            if (m_Dialogs.Count != 0)
+            try
             {
-                try
+                // With a dialog already on the stack, the new one is owned by the topmost window and
+                // centered over it; an empty stack means a centered window with no owner.
+                if (m_Dialogs.Count != 0)
                 {
-                    dialog.Owner = m_Dialogs.Peek();                    
+                    try
+                    {
+                        dialog.Owner = m_Dialogs.Peek();                    
+                    }
+                    catch
+                    {
+                        // If the topmost window cannot be an owner, the dialog is shown without one
+                        // but is still pushed onto the stack.
+                        dialog.Owner = null;
+                    }
+                    dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                    m_Dialogs.Push(dialog);
+                    // An open wait dialog is closed first so it does not sit over the new modal
+                    // window.
+                    Mediator.Publish(new CloseWaitDialog2Message());
+                    result = dialog.ShowDialog();
+                    m_Dialogs.Pop();
                 }
-                catch
+                else
                 {
-                    // If the topmost window cannot be an owner, the dialog is shown without one
-                    // but is still pushed onto the stack.
-                    dialog.Owner = null;
+                    m_Dialogs.Push(dialog);
+                    dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                    result = dialog.ShowDialog();
+                    m_Dialogs.Pop();
                 }
-                dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                m_Dialogs.Push(dialog);
-                // An open wait dialog is closed first so it does not sit over the new modal
-                // window.
-                Mediator.Publish(new CloseWaitDialog2Message());
-                result = dialog.ShowDialog();
-                // If ShowDialog throws, the pop, MakeNormal and the reset of AnyModalDialogActive
-                // are all skipped.
-                m_Dialogs.Pop();
             }
-            else
+            finally
             {
-                m_Dialogs.Push(dialog);
-                dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                result = dialog.ShowDialog();
-                m_Dialogs.Pop();
+                // Also when ShowDialog throws: the dialog leaves the stack, and the overlay and
+                // the flag are reset, so later dialogs get a live owner.
+                if (m_Dialogs.Count != 0 && m_Dialogs.Peek() == dialog)
+                    m_Dialogs.Pop();
+                MakeNormal();
+                AnyModalDialogActive = false;
             }
-
-             MakeNormal();
-
-             AnyModalDialogActive = false;
             return result;
         }
 
@@ -263,17 +269,20 @@ namespace Siemens.Common.UI
                     case MessageBoxButtons.OK | MessageBoxButtons.Yes | MessageBoxButtons.No:
                         break;
                     case MessageBoxButtons.OK:
-                        return message.Result = MessageBoxButtons.OK;
+                        message.Result = MessageBoxButtons.OK;
+                        break;
                     case MessageBoxButtons.OKCancel:
-                        return message.Result = MessageBoxButtons.Cancel;
+                        message.Result = MessageBoxButtons.Cancel;
+                        break;
                     case MessageBoxButtons.YesNo:
-                        return message.Result = MessageBoxButtons.No;
+                        message.Result = MessageBoxButtons.No;
+                        break;
                     case MessageBoxButtons.YesNoCancel:
-                        return message.Result = MessageBoxButtons.Cancel;
+                        message.Result = MessageBoxButtons.Cancel;
+                        break;
                 }
             }
-            // The cursor is only put back on the paths that fall through here; the early returns
-            // in the switch above leave it cleared.
+            // The saved cursor is put back after every answer, a close with the X included.
             DispatcherCache.CachedDispatcher.Invoke((Action)delegate()
                 {
                     Mouse.OverrideCursor = currentCursor;

@@ -53,6 +53,8 @@ namespace Tests.CPUtils
             Assert.Equal(UnknownItem, error);
             Assert.Equal(0, Cards.Ethernet.GetIPAddr(out error));
             Assert.Equal(UnknownItem, error);
+            Assert.Equal("", Cards.Ethernet.GetNetParams(out error));
+            Assert.Equal(UnknownItem, error);
 
             EthernetDeviceDetails details = cp.GetDeviceDetails();
             Assert.Equal("CP 1623 Ethernet Adapter", details.Name);

@@ -88,7 +88,10 @@ namespace Tests.Tunnel
             var handle = tunnel.ScpOpenW(owner, Device);
 
             Assert.Equal(266, tunnel.ScpClose(other, handle));
+            Assert.Equal(266, tunnel.ScpSend(other, handle, 1, new byte[] { 5 }));
             Assert.Equal(0, tunnel.ScpSend(owner, handle, 1, new byte[] { 6 }));
+            Assert.Equal(266, tunnel.ScpReceive(other, handle, 0, 16).OperationResult);
+            Assert.Equal(266, tunnel.ScpSendReceive(other, handle, 1, new byte[] { 5 }, 16, new byte[16]).OperationResult);
             Assert.Equal(new byte[] { 6 }, tunnel.ScpReceive(owner, handle, 0, 16).Buffer);
             Assert.Equal(0, tunnel.ScpClose(owner, handle));
             Assert.Equal(266, tunnel.ScpClose(owner, handle));
