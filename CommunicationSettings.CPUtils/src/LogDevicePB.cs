@@ -27,10 +27,10 @@ namespace CommunicationSettings.CPUtils
 		{
 			get
 			{
-				int num;
+				int error;
 				// True only when the device reports itself as last active and the query itself
 				// succeeded with code 0.
-				return this.GetIsActive(out num) && num == 0;
+				return this.GetIsActive(out error) && error == 0;
 			}
 		}
 
@@ -58,10 +58,10 @@ namespace CommunicationSettings.CPUtils
 		public ParameterDescription GetParameterDescription(string parameter)
 		{
 			ParameterDescription result;
-			int parameterDescription = S7EpaApiWrapper.Instance.GetParameterDescription(this.m_name, parameter, out result);
-			if (parameterDescription != 0)
+			int error = S7EpaApiWrapper.Instance.GetParameterDescription(this.m_name, parameter, out result);
+			if (error != 0)
 			{
-				throw new UnexpectedEpaApiResponseException(parameterDescription);
+				throw new UnexpectedEpaApiResponseException(error);
 			}
 			return result;
 		}
@@ -81,43 +81,43 @@ namespace CommunicationSettings.CPUtils
 		{
 			// CP5611/5621 and CP5512 keep the setting as DP_MODE with the opposite sense, so the
 			// value is inverted. Other cards use NUMBER_OF_MEMBERS_USED directly.
-			bool flag = this.CurrentCP.DeviceType == DeviceType.CP5611_OR_5621 || this.CurrentCP.DeviceType == DeviceType.CP5512;
-			string name = flag ? "DP_MODE" : "NUMBER_OF_MEMBERS_USED";
+			bool inverted = this.CurrentCP.DeviceType == DeviceType.CP5611_OR_5621 || this.CurrentCP.DeviceType == DeviceType.CP5512;
+			string name = inverted ? "DP_MODE" : "NUMBER_OF_MEMBERS_USED";
 			string logDeviceValue = EpaApiManager.GetLogDeviceValue(this.m_name, name, out error);
-			bool flag2;
+			bool storedValue;
 			// On 64-bit the driver stores booleans as "true"/"false", and elsewhere as "YES"/"NO".
 			// bool.Parse throws on any other text, so an unexpected value on 64-bit raises an
 			// exception rather than reading as false.
 			if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
 			{
-				flag2 = bool.Parse(logDeviceValue.ToString().ToLowerInvariant());
+				storedValue = bool.Parse(logDeviceValue.ToString().ToLowerInvariant());
 			}
 			else
 			{
-				flag2 = (logDeviceValue.ToString().ToLowerInvariant() == "yes");
+				storedValue = (logDeviceValue.ToString().ToLowerInvariant() == "yes");
 			}
-			if (flag)
+			if (inverted)
 			{
-				return !flag2;
+				return !storedValue;
 			}
-			return flag2;
+			return storedValue;
 		}
 
 		public void SetIsInDPMode(bool value, out int error)
 		{
-			bool flag = this.CurrentCP.DeviceType == DeviceType.CP5611_OR_5621 || this.CurrentCP.DeviceType == DeviceType.CP5512;
-			string name = flag ? "DP_MODE" : "NUMBER_OF_MEMBERS_USED";
+			bool inverted = this.CurrentCP.DeviceType == DeviceType.CP5611_OR_5621 || this.CurrentCP.DeviceType == DeviceType.CP5512;
+			string name = inverted ? "DP_MODE" : "NUMBER_OF_MEMBERS_USED";
 			// The same inversion as in GetIsInDPMode, so a set followed by a get returns the
 			// original value.
-			bool b = flag ? (!value) : value;
+			bool storedValue = inverted ? (!value) : value;
 			string text;
 			if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
 			{
-				text = (b ? "true" : "false");
+				text = (storedValue ? "true" : "false");
 			}
 			else
 			{
-				text = (b ? "YES" : "NO");
+				text = (storedValue ? "YES" : "NO");
 			}
 			EpaApiManager.SetLogDeviceValue(this.m_name, name, text, out error);
 		}
@@ -158,18 +158,18 @@ namespace CommunicationSettings.CPUtils
 		public void SetSubnetType(BusProfile profile, bool includeFollowingBusNodes, out int error)
 		{
 			string text = "";
-			string environmentVariable = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+			string processorArchitecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
 
 			// MPI ("0" on 64-bit) is chosen for the user-defined profile, and for the standard
 			// profile on a CP5611/5621 when following bus nodes are included. Every other
 			// combination writes DP ("1").
 			if ((profile == BusProfile.Standard && this.CurrentCP.DeviceType == DeviceType.CP5611_OR_5621 && includeFollowingBusNodes) || profile == BusProfile.UserDefined)
 			{
-				text = (environmentVariable == "AMD64" ? "0" : "MPI");
+				text = (processorArchitecture == "AMD64" ? "0" : "MPI");
 			}
 			else
 			{
-				text = (environmentVariable == "AMD64" ? "1" : "DP");
+				text = (processorArchitecture == "AMD64" ? "1" : "DP");
 			}
 
 			EpaApiManager.SetLogDeviceValue(this.m_name, "SUBNET_TYP", text, out error);
@@ -337,11 +337,11 @@ namespace CommunicationSettings.CPUtils
 			error = 0;
 			List<string> mostSpecializedList = S7EpaApiWrapper.Instance.GetMostSpecializedList(this.m_name, "highest_adr");
 			List<string> list = new List<string>();
-			foreach (string current in mostSpecializedList)
+			foreach (string entry in mostSpecializedList)
 			{
 				try
 				{
-					list.Add(current.Split(new char[]
+					list.Add(entry.Split(new char[]
 					{
 						'/'
 					})[1]);
@@ -962,16 +962,16 @@ namespace CommunicationSettings.CPUtils
 		{
 			// The finally block deletes this name only when it names the temporary device; the live
 			// one that a non-administrator reads is kept.
-			string text = string.Empty;
+			string logDeviceName = string.Empty;
 			// Starts as true so that a failed role check still takes the temporary-device path, as
 			// the log message below states.
-			bool flag = true;
+			bool isAdmin = true;
 			try
 			{
-				WindowsIdentity current = WindowsIdentity.GetCurrent();
-				WindowsPrincipal windowsPrincipal = new WindowsPrincipal(current);
-				flag = windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
-				current.Dispose();
+				WindowsIdentity identity = WindowsIdentity.GetCurrent();
+				WindowsPrincipal windowsPrincipal = new WindowsPrincipal(identity);
+				isAdmin = windowsPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
+				identity.Dispose();
 			}
 			catch
 			{
@@ -980,15 +980,15 @@ namespace CommunicationSettings.CPUtils
 			BusParameters result;
 			try
 			{
-				if (!flag)
+				if (!isAdmin)
 				{
-					text = this.m_name;
+					logDeviceName = this.m_name;
 				}
 				else
 				{
 					// A failed creation is only logged; the steps that follow still run against
 					// whatever name came back.
-					error = S7EpaApiWrapper.Instance.CreateTemporaryLogDevice(this.m_name, out text);
+					error = S7EpaApiWrapper.Instance.CreateTemporaryLogDevice(this.m_name, out logDeviceName);
 					if (error != 0)
 					{
 						Logger.LogError("CreateTemporaryLogDevice", new object[0]);
@@ -1018,7 +1018,7 @@ namespace CommunicationSettings.CPUtils
 					{
 						profileValue = profile.ToString().ToUpperInvariant();
 					}
-					EpaApiManager.SetLogDeviceValue(text, "Busparam", profileValue, out error);
+					EpaApiManager.SetLogDeviceValue(logDeviceName, "Busparam", profileValue, out error);
 					if (error != 0)
 					{
 						Logger.LogError("Error setting bus param of temp logdev", new object[0]);
@@ -1030,7 +1030,7 @@ namespace CommunicationSettings.CPUtils
 					{
 						if (!useCurrentProfile)
 						{
-							EpaApiManager.SetLogDeviceValue(text, "ttr", "78", out error);
+							EpaApiManager.SetLogDeviceValue(logDeviceName, "ttr", "78", out error);
 							if (error != 0)
 							{
 								Logger.LogError("Error setting ttr in temp logdev in user-defined profile", new object[0]);
@@ -1039,7 +1039,7 @@ namespace CommunicationSettings.CPUtils
 					}
 					else if (baudRate != BaudRateEnum.BAUD_INVALID)
 					{
-						error = S7EpaApiWrapper.Instance.LogDeviceSetBusparams(text, ((int)baudRate).ToString());
+						error = S7EpaApiWrapper.Instance.LogDeviceSetBusparams(logDeviceName, ((int)baudRate).ToString());
 						if (error != 0)
 						{
 							Logger.LogError("Error setting bus parameters in temp logdev", new object[0]);
@@ -1049,57 +1049,57 @@ namespace CommunicationSettings.CPUtils
 				BusParameters busParameters = new BusParameters();
 				// int.Parse throws on a missing or non-numeric value. The catch below then turns
 				// the whole read into a null result, so one bad field loses all the others.
-				busParameters.BPTSlot = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tslot", out error));
+				busParameters.BPTSlot = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tslot", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPMinTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(text, "MinTsdr", out error));
+				busParameters.BPMinTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "MinTsdr", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPMaxTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(text, "MaxTsdr", out error));
+				busParameters.BPMaxTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "MaxTsdr", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTset = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tset", out error));
+				busParameters.BPTset = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tset", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTqui = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tqui", out error));
+				busParameters.BPTqui = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tqui", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPGapFactor = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tgap", out error));
+				busParameters.BPGapFactor = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tgap", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPRetryLimit = int.Parse(EpaApiManager.GetLogDeviceValue(text, "retries", out error));
+				busParameters.BPRetryLimit = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "retries", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTrdy = int.Parse(EpaApiManager.GetLogDeviceValue(text, "trdy", out error));
+				busParameters.BPTrdy = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "trdy", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTid1 = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tid1", out error));
+				busParameters.BPTid1 = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tid1", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTid2 = int.Parse(EpaApiManager.GetLogDeviceValue(text, "tid2", out error));
+				busParameters.BPTid2 = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tid2", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
-				busParameters.BPTtr = int.Parse(EpaApiManager.GetLogDeviceValue(text, "ttr", out error));
+				busParameters.BPTtr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "ttr", out error));
 				if (error != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
@@ -1115,8 +1115,8 @@ namespace CommunicationSettings.CPUtils
 			{
 				// Runs even after an exception, so the temporary device does not outlive the call.
 				// For a non-administrator the name here is the live device's own name, which is kept.
-				int num = flag ? S7EpaApiWrapper.Instance.DeleteTemporaryLogDevice(text) : 0;
-				if (num != 0)
+				int deleteError = isAdmin ? S7EpaApiWrapper.Instance.DeleteTemporaryLogDevice(logDeviceName) : 0;
+				if (deleteError != 0)
 				{
 					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
 				}
