@@ -63,7 +63,7 @@ namespace CommunicationSettings.CPUtils
                 {
                     // A device counts as active only when GetIsActive succeeds and reports 0; any
                     // other value means inactive here.
-                    int is_active;
+                    int error;
 
                     // The Profibus log device is tried first, so it wins over other active devices
                     // in the list.
@@ -73,7 +73,7 @@ namespace CommunicationSettings.CPUtils
                         // device does not stop the search.
                         try
                         {
-                            if (ProfibusLogDevice.GetIsActive(out is_active) && is_active == 0)
+                            if (ProfibusLogDevice.GetIsActive(out error) && error == 0)
                             {
                                 return ProfibusLogDevice;
                             }
@@ -89,7 +89,7 @@ namespace CommunicationSettings.CPUtils
                         {
                             // The cast assumes every entry in m_LogDevices is a LogDevicePB; any
                             // other type throws and is skipped by the empty catch.
-                            if (((LogDevicePB)logDev).GetIsActive(out is_active) && is_active == 0)
+                            if (((LogDevicePB)logDev).GetIsActive(out error) && error == 0)
                             {
                                 return logDev;
                             }
