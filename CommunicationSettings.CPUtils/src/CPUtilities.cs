@@ -238,7 +238,7 @@ namespace CommunicationSettings.CPUtils
         {
             // Types without an entry, such as CP7515 or UNKNOWN, give "UNKNOWN". MSTCP and SNTIE
             // both map to "Ethernet", which GetCPList relies on for its numbering.
-            Dictionary<DeviceType, string> tmpDeviceType = new Dictionary<DeviceType, string>
+            Dictionary<DeviceType, string> unitNames = new Dictionary<DeviceType, string>
         {
                 {DeviceType.MSTCP, "Ethernet"},   
                 {DeviceType.SNTIE , "Ethernet"},    
@@ -278,9 +278,9 @@ namespace CommunicationSettings.CPUtils
 
         };
 
-            if (tmpDeviceType.ContainsKey(deviceType))
+            if (unitNames.ContainsKey(deviceType))
             {
-                return tmpDeviceType[deviceType];
+                return unitNames[deviceType];
             }
             return "UNKNOWN";
         }
@@ -332,7 +332,7 @@ namespace CommunicationSettings.CPUtils
 
             int ethernetDeviceIndex = 1;    // running index of the ethernet devices
             List<string> sortedLogDeviceList = new List<string>();
-            List<string> undeletableLogDeviceList = new List<string>();
+            List<string> deletableLogDeviceList = new List<string>();
             // IsLogDeviceDeletable is true when enable_delete is set. Those log devices are queued
             // after all the others, so the first log device of a unit, which names the CP, comes
             // from the other group whenever one exists. Order within each group is kept.
@@ -340,7 +340,7 @@ namespace CommunicationSettings.CPUtils
             {
                 if (IsLogDeviceDeletable(logDevice))
                 {
-                    undeletableLogDeviceList.Add(logDevice);
+                    deletableLogDeviceList.Add(logDevice);
                 }
                 else
                 {
@@ -348,7 +348,7 @@ namespace CommunicationSettings.CPUtils
                 }
             }
             // log devices with enable_delete set are moved to the end of the list
-            sortedLogDeviceList.AddRange(undeletableLogDeviceList);
+            sortedLogDeviceList.AddRange(deletableLogDeviceList);
             foreach (string logDevice in sortedLogDeviceList)
             {
                 int error;
