@@ -723,10 +723,10 @@ namespace CommunicationSettings.CPUtils
             // only logs the error.
             IntPtr hModule = Kernel32.LoadLibrary(s7dllPath);
 
-            string envvar = "32";
+            string bitness = "32";
             if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
             {
-                envvar = "64";
+                bitness = "64";
             }
 
             for (int i = 0; i < _functionlist.Count; i++)
@@ -749,7 +749,7 @@ namespace CommunicationSettings.CPUtils
 
                     // Delegate types must be named "<function>Delegate32" or
                     // "<function>Delegate64" in this namespace, or the function is not mapped.
-                    Type dgtype = Type.GetType("CommunicationSettings.CPUtils." + fn + "Delegate" + envvar);
+                    Type dgtype = Type.GetType("CommunicationSettings.CPUtils." + fn + "Delegate" + bitness);
                     if (dgtype != null && ProcAddress != IntPtr.Zero)
                     {
                         // A function is mapped only when both the export and its matching delegate
