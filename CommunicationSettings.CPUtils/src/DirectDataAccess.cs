@@ -80,7 +80,7 @@ namespace CommunicationSettings.CPUtils
                 }
             }
 
-            LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, "InitializePnioData");
+            LoggerImpl.LOG2Fx(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.LEVEL2, "InitializePnioData");
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace CommunicationSettings.CPUtils
             {
                 // Every failure is reduced to -1; the details go only to the log.
                 error = -1;
-                LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "*DeleteLogDevice: Device: {0} -> could not be deleted. Exception: {1}", deviceName, e.Message);
+                LoggerImpl.LOG2Fx(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "*DeleteLogDevice: Device: {0} -> could not be deleted. Exception: {1}", deviceName, e.Message);
             }
         }
 
@@ -146,7 +146,7 @@ namespace CommunicationSettings.CPUtils
             destinationKey.Close();
             destinationParentKey.Close();
             parentKey.Close();
-            LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, "CopyRegKey: {0},{1},{2},{3}", parent, keyNameToCopy, destinationParent, newKeyName);
+            LoggerImpl.LOG2Fx(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.LEVEL2, "CopyRegKey: {0},{1},{2},{3}", parent, keyNameToCopy, destinationParent, newKeyName);
 
             // Returns true whenever no exception occurs, so a false result never happens.
             return true;
@@ -180,7 +180,7 @@ namespace CommunicationSettings.CPUtils
                 sourceSubKey.Close();
                 destSubKey.Close();
             }
-            LoggerImpl.LOG2Fx((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, "RecurseCopyRegKey: src={0},dst={1}", sourceKey, destinationKey);
+            LoggerImpl.LOG2Fx(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.LEVEL2, "RecurseCopyRegKey: src={0},dst={1}", sourceKey, destinationKey);
         }
 
         #endregion 

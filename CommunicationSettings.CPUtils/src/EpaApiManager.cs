@@ -636,7 +636,7 @@ namespace CommunicationSettings.CPUtils
             List<string> slist = new List<string>();
             if (ret == 0)
             {
-                LoggerImpl.LOG2((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, 
+                LoggerImpl.LOG2(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.LEVEL2, 
 				     "PGSP_BoardGetValueCollection: Collection = {0}, BoardName = {1}, Len = {2}", 
                      CollectionName, BoardName, collectionLength);
 
@@ -669,7 +669,7 @@ namespace CommunicationSettings.CPUtils
                         if (coll[i + 1] == 0)
                         {
                             slist.Add(sb.ToString());
-                            LoggerImpl.LOG2((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)2, 
+                            LoggerImpl.LOG2(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.LEVEL2, 
                                  "String found:  {0}", sb);
                             sb = new StringBuilder();
                         }
@@ -700,7 +700,7 @@ namespace CommunicationSettings.CPUtils
                 if (string.IsNullOrEmpty(s7dllPath))
                 {
 
-                    LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "*ENV variable Simatic_OAM not found.");
+                    LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "*ENV variable Simatic_OAM not found.");
                     return;
                 }
 
@@ -710,7 +710,7 @@ namespace CommunicationSettings.CPUtils
 
                 if (!File.Exists(s7dllPath))
                 {
-                    LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "*s7dllPath does not exist.");
+                    LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "*s7dllPath does not exist.");
                     return;
                 }
             }
@@ -737,7 +737,7 @@ namespace CommunicationSettings.CPUtils
                     IntPtr ProcAddress = Kernel32.GetProcAddress(hModule, fn);
                     if (ProcAddress == IntPtr.Zero)
                     {
-                        LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "**GetProcAddress failed for fn " + fn);
+                        LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "**GetProcAddress failed for fn " + fn);
                     }
 
                     if (fn.StartsWith("?"))
@@ -758,12 +758,12 @@ namespace CommunicationSettings.CPUtils
                     }
                     else
                     {
-                        LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "**Could not set fn " + fn);
+                        LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "**Could not set fn " + fn);
                     }
                 }
                 catch (Exception e)
                 {
-                    LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, (LoggerImpl.L)10, "*Could not set fn " + fn + " ex: " + e.Message);
+                    LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "*Could not set fn " + fn + " ex: " + e.Message);
                 }
             }
         }
@@ -789,22 +789,22 @@ namespace CommunicationSettings.CPUtils
                 }
             }
 
-            LoggerImpl.LOG3Fb((LoggerImpl.I)4, (LoggerImpl.C)0, (LoggerImpl.L)4, "S7EpaApi-> Calling " + fnName + " (" + arguments + ")");
+            LoggerImpl.LOG3Fb(LoggerImpl.I.EpaApi, LoggerImpl.C.General, LoggerImpl.L.LEVEL4, "S7EpaApi-> Calling " + fnName + " (" + arguments + ")");
         }
 
         // Supports logging
         private static void LogResult(string fname, StringBuilder value, int error)
         {
             // Any nonzero error is logged at the higher level.
-            var loglevel = error == 0 ? (LoggerImpl.L)4 : (LoggerImpl.L)12;
-            LoggerImpl.LOG3Fe((LoggerImpl.I)4, (LoggerImpl.C)0, loglevel, "S7EpaApi-> Return " + fname + " " +
+            var loglevel = error == 0 ? LoggerImpl.L.LEVEL4 : LoggerImpl.L.ERROR;
+            LoggerImpl.LOG3Fe(LoggerImpl.I.EpaApi, LoggerImpl.C.General, loglevel, "S7EpaApi-> Return " + fname + " " +
                 string.Format(" result=[{0}],error=[{1}]", value.ToString(), error));
         }
 
         private static void LogResult(string fname, int error)
         {
-            var loglevel = error == 0 ? (LoggerImpl.L)4 : (LoggerImpl.L)12;
-            LoggerImpl.LOG3Fe((LoggerImpl.I)4, (LoggerImpl.C)0, loglevel, "S7EpaApi-> Return " + fname + "  error=[{0}]", error);
+            var loglevel = error == 0 ? LoggerImpl.L.LEVEL4 : LoggerImpl.L.ERROR;
+            LoggerImpl.LOG3Fe(LoggerImpl.I.EpaApi, LoggerImpl.C.General, loglevel, "S7EpaApi-> Return " + fname + "  error=[{0}]", error);
         }
         #endregion
     }

@@ -90,7 +90,7 @@ namespace CommunicationSettings.CPUtils
             }
             StringBuilder reply = new StringBuilder(REPLYSIZE);
             error = fn(write, parameter, value, reply, REPLYSIZE);
-            LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, error == 0 ? LoggerImpl.L.LEVEL4 : LoggerImpl.L.ERROR,
+            LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, error == 0 ? LoggerImpl.L.LEVEL4 : LoggerImpl.L.ERROR,
                 "{0}.{1}({2}, {3}) -> [{4}], error={5}", dll, function, write == 0 ? "read" : "write", parameter, reply, error);
             return error == 0 ? reply.ToString() : null;
         }
@@ -107,7 +107,7 @@ namespace CommunicationSettings.CPUtils
                     IntPtr proc = hModule == IntPtr.Zero ? IntPtr.Zero : Kernel32.GetProcAddress(hModule, function);
                     if (proc == IntPtr.Zero)
                     {
-                        LoggerImpl.LOG3((LoggerImpl.I)0, (LoggerImpl.C)0, LoggerImpl.L.WARNING, "*{0}: no entry point {1}", dll, function);
+                        LoggerImpl.LOG3(LoggerImpl.I.General, LoggerImpl.C.General, LoggerImpl.L.WARNING, "*{0}: no entry point {1}", dll, function);
                         return null;
                     }
                     fn = (OpcItemFunction)Marshal.GetDelegateForFunctionPointer(proc, typeof(OpcItemFunction));

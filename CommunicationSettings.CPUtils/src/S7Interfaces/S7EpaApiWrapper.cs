@@ -121,7 +121,7 @@ namespace CommunicationSettings.CPUtils.S7Interfaces
             m_module = Kernel32.LoadLibrary(path);
             if (m_module == IntPtr.Zero)
             {
-                LoggerImpl.LOG3((LoggerImpl.I)4, (LoggerImpl.C)0, LoggerImpl.L.ERROR, "**S7EpaApiWrapper: could not load {0}", path);
+                LoggerImpl.LOG3(LoggerImpl.I.EpaApi, LoggerImpl.C.General, LoggerImpl.L.ERROR, "**S7EpaApiWrapper: could not load {0}", path);
             }
         }
 
