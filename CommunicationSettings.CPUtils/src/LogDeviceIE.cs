@@ -208,9 +208,8 @@ namespace CommunicationSettings.CPUtils
 
         public void DeletePGIPAddress(int pgIndex, out int error)
         {
-            // The row removed is the one pgIndex names.
             error = S7EpaApiWrapper.Instance.DeletePGIPAddress(Name,
-                Convert.ToInt32(pgIndex));
+                pgIndex);
         }
 
         //Modem Settings
