@@ -59,14 +59,14 @@ namespace CommunicationSettings.CPUtils
                 return reply;
             }
             int number;
-            bool flag;
+            bool boolean;
             if (int.TryParse(reply, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
             {
                 return number;
             }
-            if (bool.TryParse(reply, out flag))
+            if (bool.TryParse(reply, out boolean))
             {
-                return flag;
+                return boolean;
             }
             return reply;
         }
