@@ -38,14 +38,12 @@ namespace CommunicationSettings.CPUtils
         {
             // The returned object is converted to a string. A null result becomes an empty string,
             // and the caller must check error.
-            string ret = Convert.ToString(OpcInterfaceManager.ReadFromDll(
+            return Convert.ToString(OpcInterfaceManager.ReadFromDll(
                 OpcInterfaceDlls.EP1613,
                 "OPC_CP1613_MACAddr",
                 GetOpcInterfaceParameter("MACAddr"),
                 out error,
                 true));
-
-            return ret;
         }
 
         /// <summary>
