@@ -147,10 +147,7 @@ namespace CommunicationSettings.CPUtils
 			{
 				return Convert.ToString(OpcInterfaceManager.ReadFromDll(OpcInterfaceDlls.EPPCADAPTERA2, "OPC_PC_ADAPTER_A2_StartNetworkDetection", this.GetOPCInterfaceParameter("Diagnosis.StartNetDetection"), out error));
 			}
-			Logger.LogError("Do network connection is not supported for the device {0}", new object[]
-			{
-				this.m_name
-			});
+			Logger.LogError("Do network connection is not supported for the device {0}", this.m_name);
 			error = -1;
 			return "";
 		}
@@ -975,7 +972,7 @@ namespace CommunicationSettings.CPUtils
 			}
 			catch
 			{
-				Logger.LogError("Isadmin check failed in getbusParameters. Default true value will be used.", new object[0]);
+				Logger.LogError("Isadmin check failed in getbusParameters. Default true value will be used.");
 			}
 			BusParameters result;
 			try
@@ -991,7 +988,7 @@ namespace CommunicationSettings.CPUtils
 					error = S7EpaApiWrapper.Instance.CreateTemporaryLogDevice(this.m_name, out logDeviceName);
 					if (error != 0)
 					{
-						Logger.LogError("CreateTemporaryLogDevice", new object[0]);
+						Logger.LogError("CreateTemporaryLogDevice");
 					}
 					string profileValue = string.Empty;
 					// Same profile encoding as SetBusProfile. On 64-bit, a profile outside the
@@ -1021,7 +1018,7 @@ namespace CommunicationSettings.CPUtils
 					EpaApiManager.SetLogDeviceValue(logDeviceName, "Busparam", profileValue, out error);
 					if (error != 0)
 					{
-						Logger.LogError("Error setting bus param of temp logdev", new object[0]);
+						Logger.LogError("Error setting bus param of temp logdev");
 					}
 					// The user-defined profile skips the baud-rate call. Unless the current
 					// profile is to be kept, it writes a fixed ttr of 78 to the temporary device,
@@ -1033,7 +1030,7 @@ namespace CommunicationSettings.CPUtils
 							EpaApiManager.SetLogDeviceValue(logDeviceName, "ttr", "78", out error);
 							if (error != 0)
 							{
-								Logger.LogError("Error setting ttr in temp logdev in user-defined profile", new object[0]);
+								Logger.LogError("Error setting ttr in temp logdev in user-defined profile");
 							}
 						}
 					}
@@ -1042,7 +1039,7 @@ namespace CommunicationSettings.CPUtils
 						error = S7EpaApiWrapper.Instance.LogDeviceSetBusparams(logDeviceName, ((int)baudRate).ToString());
 						if (error != 0)
 						{
-							Logger.LogError("Error setting bus parameters in temp logdev", new object[0]);
+							Logger.LogError("Error setting bus parameters in temp logdev");
 						}
 					}
 				}
@@ -1052,57 +1049,57 @@ namespace CommunicationSettings.CPUtils
 				busParameters.BPTSlot = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tslot", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPMinTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "MinTsdr", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPMaxTsdr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "MaxTsdr", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTset = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tset", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTqui = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tqui", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPGapFactor = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tgap", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPRetryLimit = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "retries", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTrdy = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "trdy", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTid1 = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tid1", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTid2 = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "tid2", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				busParameters.BPTtr = int.Parse(EpaApiManager.GetLogDeviceValue(logDeviceName, "ttr", out error));
 				if (error != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 				result = busParameters;
 			}
@@ -1118,7 +1115,7 @@ namespace CommunicationSettings.CPUtils
 				int deleteError = isAdmin ? S7EpaApiWrapper.Instance.DeleteTemporaryLogDevice(logDeviceName) : 0;
 				if (deleteError != 0)
 				{
-					Logger.LogError("Error reading bus parameter in temp logdev", new object[0]);
+					Logger.LogError("Error reading bus parameter in temp logdev");
 				}
 			}
 			return result;
