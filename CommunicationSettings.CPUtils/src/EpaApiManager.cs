@@ -548,20 +548,20 @@ namespace CommunicationSettings.CPUtils
         /// Get LogDeviceEnum
         /// </summary>
         /// <param name="netType">Network type</param>
-        /// <param name="value">To be set</param>
+        /// <param name="index">Log device index</param>
         /// <param name="logDeviceName">Logdevice name string</param>
         /// <param name="count">Size of string</param>
-        /// <returns>Return the logdevice name of the value</returns>
-        public static int LogDeviceGetEnum(string netType, int value, StringBuilder logDeviceName, ref uint count)
+        /// <returns>Return the logdevice name of the index</returns>
+        public static int LogDeviceGetEnum(string netType, int index, StringBuilder logDeviceName, ref uint count)
         {
             object[] arg ={
                 netType,
-                value,
+                index,
                 logDeviceName,
                 count
             };
 
-            LogStart("LogDeviceGetEnum", netType, value.ToString());
+            LogStart("LogDeviceGetEnum", netType, index.ToString());
             var res = (int)_map["LogDeviceGetEnum"].DynamicInvoke(arg);
             LogResult("LogNameGetEnum", res);
             count = (uint)arg[3];
