@@ -138,13 +138,13 @@ namespace CommunicationSettings.CPUtils
         /// <returns>metadata</returns>
         public static string PgspGetMetaData(string parameter, string folder, string subfolder, string file, out int error)
         {
-            StringBuilder name = new StringBuilder(MAXPATHSIZE);
+            StringBuilder value = new StringBuilder(MAXPATHSIZE);
             uint maxSize = MAXPATHSIZE;
 
             LogStart("PgspGetMetaData", parameter, folder, subfolder, file);
-            error = (int)_map["PGSP_GetParameterMetaData"].DynamicInvoke(folder, subfolder, file, parameter, name, maxSize);
-            LogResult("PgspGetMetaData", name, error);
-            return name.ToString();
+            error = (int)_map["PGSP_GetParameterMetaData"].DynamicInvoke(folder, subfolder, file, parameter, value, maxSize);
+            LogResult("PgspGetMetaData", value, error);
+            return value.ToString();
         }
 
         /// <summary>
@@ -173,13 +173,13 @@ namespace CommunicationSettings.CPUtils
         /// <returns>metadata</returns>
         public static string PgspGetRegKey(string key, string subkey, string parameter, out int error)
         {
-            StringBuilder name = new StringBuilder(MAXPATHSIZE);
+            StringBuilder value = new StringBuilder(MAXPATHSIZE);
             uint maxSize = MAXPATHSIZE;
 
             LogStart("PGSP_RegGetValue", key, subkey, parameter);
-            error = (int)_map["PGSP_RegGetValue"].DynamicInvoke(key, subkey, parameter, name, maxSize);
-            LogResult("PGSP_RegGetValue", name, error);
-            return name.ToString();
+            error = (int)_map["PGSP_RegGetValue"].DynamicInvoke(key, subkey, parameter, value, maxSize);
+            LogResult("PGSP_RegGetValue", value, error);
+            return value.ToString();
         }
         
         /// <summary>
