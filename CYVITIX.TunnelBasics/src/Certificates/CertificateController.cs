@@ -944,7 +944,7 @@ namespace CYVITIX.TunnelBasics.Certificates
         private int EncodeDnsNames(IReadOnlyCollection<string> dnsNames, out byte[] ansEncodedDnsNames)
         {
             ansEncodedDnsNames = null;
-            var obj2Address = IntPtr.Zero;
+            var altNameEntriesAddress = IntPtr.Zero;
             NativeMethods.CertAltNameEntry[] dnsNamesArray = null;
             byte[] encodedDnsNames;
             try
@@ -964,17 +964,17 @@ namespace CYVITIX.TunnelBasics.Certificates
                     counter++;
                 }
 
-                obj2Address = Marshal.AllocHGlobal(dnsNamesArray.Length * Marshal.SizeOf(typeof(NativeMethods.CertAltNameEntry)));
+                altNameEntriesAddress = Marshal.AllocHGlobal(dnsNamesArray.Length * Marshal.SizeOf(typeof(NativeMethods.CertAltNameEntry)));
                 for (int dataCount = 0; dataCount < dnsNamesArray.Length; dataCount++)
                 {
-                    var ptr = (IntPtr)((long)obj2Address + (dataCount * Marshal.SizeOf(typeof(NativeMethods.CertAltNameEntry))));
+                    var ptr = (IntPtr)((long)altNameEntriesAddress + (dataCount * Marshal.SizeOf(typeof(NativeMethods.CertAltNameEntry))));
                     Marshal.StructureToPtr(dnsNamesArray[dataCount], ptr, true);
                 }
 
                 var dnsData = new NativeMethods.CertAltNameInfo
                 {
                     cAltEntry = (uint)dnsNamesArray.Length,
-                    rgAltEntry = obj2Address
+                    rgAltEntry = altNameEntriesAddress
                 };
 
                 int dwSizeDnsArray = 0;
@@ -1001,9 +1001,9 @@ namespace CYVITIX.TunnelBasics.Certificates
                         Marshal.FreeHGlobal(certAltNameEntry.Value.pwszDNSName);
                     }
                 }
-                if (obj2Address != IntPtr.Zero)
+                if (altNameEntriesAddress != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(obj2Address);
+                    Marshal.FreeHGlobal(altNameEntriesAddress);
                 }
             }
 
