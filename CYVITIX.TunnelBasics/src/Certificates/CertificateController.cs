@@ -111,8 +111,8 @@ namespace CYVITIX.TunnelBasics.Certificates
             extensionsStruct.certExtensions = Marshal.AllocHGlobal(sizeX509EXmembers);
             for (var currentExtension = 0; currentExtension < extensions.Count; currentExtension++)
             {
-                var obeectAddress = currentExtension * Marshal.SizeOf(typeof(NativeMethods.CertExtension));
-                var adress = obeectAddress + extensionsStruct.certExtensions.ToInt64();
+                var extensionOffset = currentExtension * Marshal.SizeOf(typeof(NativeMethods.CertExtension));
+                var adress = extensionOffset + extensionsStruct.certExtensions.ToInt64();
                 var ptr = new IntPtr(adress);
                 Marshal.StructureToPtr(extensions.ElementAt(currentExtension), ptr, false);
             }
