@@ -180,9 +180,8 @@ namespace CYVITIX.TunnelBasics.Certificates
                             Parameters = new NativeMethods.CryptoAlgorithmBlob()
                         };
 
-                        var algorithmIdentifier2 = algorithmIdentifier;
-                        oidPtr = Marshal.AllocHGlobal(Marshal.SizeOf(algorithmIdentifier2));
-                        Marshal.StructureToPtr(algorithmIdentifier2, oidPtr, false);
+                        oidPtr = Marshal.AllocHGlobal(Marshal.SizeOf(algorithmIdentifier));
+                        Marshal.StructureToPtr(algorithmIdentifier, oidPtr, false);
 
                         certificateHandle = NativeMethods.CertCreateSelfSignCertificate(
                             providerContext,
