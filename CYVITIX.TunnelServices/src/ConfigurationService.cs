@@ -178,8 +178,7 @@ namespace CYVITIX.TunnelServices
         {
             m_Trace.Trace(1, "S7TunnelConfigurationService.ReadClientConfigurationSync");
             var configCtrl = ConfigurationController.Instance;
-            var ret = configCtrl.ReadClientConfig();
-            return ret;
+            return configCtrl.ReadClientConfig();
         }
         /// <summary>
         /// Order matters here: the type is checked first (263), then a missing DecisionMaker gives
@@ -214,8 +213,7 @@ namespace CYVITIX.TunnelServices
         {
             m_Trace.Trace(1, "S7TunnelConfigurationService.ReadServerConfigurationSync");
             var configCtrl = ConfigurationController.Instance;
-            var ret = configCtrl.ReadServerConfig();
-            return ret;
+            return configCtrl.ReadServerConfig();
         }
 
         /// <summary>
@@ -249,8 +247,7 @@ namespace CYVITIX.TunnelServices
         public IConfiguration GetClientConfiguration()
         {
             var configCtrl = ConfigurationController.Instance;
-            var ret = configCtrl.ReadClientConfig();
-            return ret;
+            return configCtrl.ReadClientConfig();
         }
         /// <summary>
         /// Certificate requests are handled synchronously by a new CertificateController on each
@@ -261,8 +258,7 @@ namespace CYVITIX.TunnelServices
             m_Trace.Trace(1, "S7TunnelConfigurationService.CreateBindCertificateSync");
             var cc = new CertificateController();
             var certData = new CertificateData {FilePath = filePath};
-            var ret = cc.SyncCertificateHandling(Commands.CreateImportCertificateSync, certData);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.CreateImportCertificateSync, certData);
         }
 
         public IConfigurationServiceResponse CreateUserAuthCertificateSync(string name, DateTime starTimeUtc, DateTime endTimeUtc, string filePath)
@@ -270,32 +266,28 @@ namespace CYVITIX.TunnelServices
             m_Trace.Trace(1, "S7TunnelConfigurationService.CreateUserAuthCertificateSync");
             var cc = new CertificateController();
             var certData = new CertificateData { FilePath = filePath, Name = name, StartTime = starTimeUtc, EndTime = endTimeUtc};
-            var ret = cc.SyncCertificateHandling(Commands.CreateUserAuthCertificateSync, certData);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.CreateUserAuthCertificateSync, certData);
         }
         public IConfigurationServiceResponse ImportCertificateSync(Modes mode, string filePath)
         {
             m_Trace.Trace(1, "S7TunnelConfigurationService.ImportCertificateSync");
             var cc = new CertificateController();
             var certData = new CertificateData { Mode = mode, FilePath = filePath };
-            var ret = cc.SyncCertificateHandling(Commands.ImportCertificateSync, certData);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.ImportCertificateSync, certData);
         }
         public IConfigurationServiceResponse ExportCertificateSync(string thumbprint, Modes mode, string filePath)
         {
             m_Trace.Trace(1, "S7TunnelConfigurationService.ExportCertificateSync");
             var cc = new CertificateController();
             var certData = new CertificateData { Thumbprint = thumbprint, Mode = mode, FilePath = filePath };
-            var ret = cc.SyncCertificateHandling(Commands.ExportCertificateSync, certData);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.ExportCertificateSync, certData);
         }
         public IConfigurationServiceResponse GetCertificatesFromStoreSync(Modes mode)
         {
             m_Trace.Trace(1, "S7TunnelConfigurationService.GetCertificatesFromStoreSync");
             var cc = new CertificateController();
             var certData = new CertificateData { Mode = mode };
-            var ret = cc.SyncCertificateHandling(Commands.GetCertificatesFromStoreSync, certData);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.GetCertificatesFromStoreSync, certData);
         }
 
         /// <summary>
@@ -321,8 +313,7 @@ namespace CYVITIX.TunnelServices
             {
                 return -270;
             }
-            var ret = SyncExecutor(Commands.ActivateLocalModeSync);
-            return ret;
+            return SyncExecutor(Commands.ActivateLocalModeSync);
         }
 
         public int ActivateServerModeSync()
@@ -331,8 +322,7 @@ namespace CYVITIX.TunnelServices
             {
                 return -270;
             }
-            var ret = SyncExecutor(Commands.ActivateServerModeSync);
-            return ret;
+            return SyncExecutor(Commands.ActivateServerModeSync);
         }
 
         public int ActivateClientModeSync()
@@ -341,8 +331,7 @@ namespace CYVITIX.TunnelServices
             {
                 return -270;
             }
-            var ret = SyncExecutor(Commands.ActivateClientModeSync);
-            return ret;
+            return SyncExecutor(Commands.ActivateClientModeSync);
         }
 
         /// <summary>
@@ -360,8 +349,7 @@ namespace CYVITIX.TunnelServices
             m_Trace.Trace(1, "S7TunnelConfigurationService.CreateExportCertificate");
             var cc = new CertificateController();
             var certData = new CertificateData { Mode = mode, FilePath = filePath, Name = name, StartTime = startTimeUtc, EndTime = endTimeUtc};
-            var ret = cc.SyncCertificateHandling(Commands.CreateExportCertificate, certData, domainNames);
-            return ret;
+            return cc.SyncCertificateHandling(Commands.CreateExportCertificate, certData, domainNames);
         }
     }
 }
