@@ -203,9 +203,9 @@ namespace CYVITIX.TunnelServices
             {
                 return ret;
             }
-            var c = (Configuration)newConfiguration;
+            var configuration = (Configuration)newConfiguration;
             var configCtrl = ConfigurationController.Instance;
-            ret = configCtrl.WriteClientConfig(c);
+            ret = configCtrl.WriteClientConfig(configuration);
             return ret;
         }
 
@@ -238,9 +238,9 @@ namespace CYVITIX.TunnelServices
             {
                 return ret;
             }
-            var c = (Configuration) newConfiguration;
+            var configuration = (Configuration) newConfiguration;
             var configCtrl = ConfigurationController.Instance;
-            ret = configCtrl.WriteServerConfig(c);
+            ret = configCtrl.WriteServerConfig(configuration);
             return ret;
         }
 
