@@ -382,8 +382,8 @@ namespace CYVITIX.TunnelServices
                         {
                             clientInfo.S7DosHandles.Remove(dllHandle);
 
-                            if (m_SinecWindows.TryRemove(dllHandle, out var r))
-                                r.Dispose();
+                            if (m_SinecWindows.TryRemove(dllHandle, out var sinecWindow))
+                                sinecWindow.Dispose();
                         }
 
                         lock (TunnelServiceState.Lock)
@@ -534,28 +534,28 @@ namespace CYVITIX.TunnelServices
 
             OperationContext context = OperationContext.Current;
 
-            System.ServiceModel.EndpointAddress remoteAddr = context.Channel.LocalAddress;
-            String remoteUri = remoteAddr.Uri.ToString();
+            System.ServiceModel.EndpointAddress localAddr = context.Channel.LocalAddress;
+            String localUri = localAddr.Uri.ToString();
 
             EndpointTypes connType = EndpointTypes.NetPipe;
             String remoteAddrStr;
 
-            if (remoteUri.Contains("net.tcp://"))
+            if (localUri.Contains("net.tcp://"))
             {
                 connType = EndpointTypes.NetTcp;
             }
-            else if (remoteUri.Contains("sb://"))
+            else if (localUri.Contains("sb://"))
             {
                 connType = EndpointTypes.ServiceBus;
             }
-            else if (remoteUri.Contains("https://"))
+            else if (localUri.Contains("https://"))
             {
                 connType = EndpointTypes.SslTcp;
             }
 
             if (connType == EndpointTypes.ServiceBus)
             {
-                remoteAddrStr = remoteUri;
+                remoteAddrStr = localUri;
             }
             else
             {
