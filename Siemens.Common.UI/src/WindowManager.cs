@@ -140,7 +140,7 @@ namespace Siemens.Common.UI
 
         public bool? ShowDialog(FileDialog dialog)
         {
-            return (bool?)DispatcherCache.CachedDispatcher.Invoke((Func<bool?>)delegate()
+            return DispatcherCache.CachedDispatcher.Invoke((Func<bool?>)delegate()
             {
                 FileDialog tmpdialog = null;
                 SaveFileDialog saveDialog;
