@@ -379,8 +379,7 @@ namespace Siemens.Common.UI
             if (MainWindow == null)
                 return null;
 
-            Grid Overlay = VisualTreeHelperEx.FindVisualChild<Grid>(MainWindow, x => (x as Grid).Name == "_grayoutArea");
-            return Overlay;
+            return VisualTreeHelperEx.FindVisualChild<Grid>(MainWindow, x => (x as Grid).Name == "_grayoutArea");
         }
         #endregion Methods
 
