@@ -211,10 +211,10 @@ namespace Siemens.Common.UI
         {
             // The box is always built and shown through the cached dispatcher, so callers on any
             // thread get the result back synchronously.
-            return (MessageBoxButtons)DispatcherCache.CachedDispatcher.Invoke((WindowManagerShowMessageBoxDelegate)delegate(string a,
-                string b, MessageBoxCaption c, MessageBoxButtons d, bool e)
+            return (MessageBoxButtons)DispatcherCache.CachedDispatcher.Invoke((WindowManagerShowMessageBoxDelegate)delegate(string uid,
+                string contentRN, MessageBoxCaption caption, MessageBoxButtons buttons, bool autoSize)
             {
-                return InternalShowMessageBoxReal(a, b, c, d, e);
+                return InternalShowMessageBoxReal(uid, contentRN, caption, buttons, autoSize);
             }, uid, contentRN, caption, buttons, autoSize);
         }
 
